@@ -1,0 +1,302 @@
+using CommunityToolkit.Mvvm.ComponentModel;
+using CommunityToolkit.Mvvm.Input;
+using Microsoft.Extensions.DependencyInjection;
+using SelreLor.Desktop.Data;
+using SelreLor.Desktop.Services;
+
+namespace SelreLor.Desktop.ViewModels;
+
+public partial class MainViewModel : ObservableObject
+{
+    // ---- Commands ----
+    [RelayCommand]
+    private async Task Search()
+    {
+        // With no mailbox or a blank term, searching just reloads the normal view.
+        if (CurrentMailbox is null || string.IsNullOrWhiteSpace(SearchText)) { await ReloadCurrentAsync(); return; }
+        Title = "Search: " + SearchText;
+        // Any failure from the API falls back to the local cache, and the title still reads as a
+        // search.
+        try
+        {
+            var results = await _api.SearchAsync(CurrentMailbox.Id, SearchText.Trim());
+            Messages.Clear();
+            // A null result counts as no matches, which leaves the list empty.
+            foreach (var r in results ?? new()) Messages.Add(MessageRow.From(r));
+        }
+        catch { LocalSearch(); }
+    }
+
+    /// <summary>Offline fallback: search the local SQLite cache.</summary>
+    private void LocalSearch()
+    {
+        var term = SearchText.Trim();
+        var rows = _mailboxMessages
+            .Where(m =>
+                (m.Subject?.Contains(term, StringComparison.OrdinalIgnoreCase) ?? false) ||
+                (m.FromAddress?.Contains(term, StringComparison.OrdinalIgnoreCase) ?? false) ||
+                (m.FromName?.Contains(term, StringComparison.OrdinalIgnoreCase) ?? false) ||
+                (m.Preview?.Contains(term, StringComparison.OrdinalIgnoreCase) ?? false))
+            .OrderByDescending(m => m.DownloadedUtc)
+            .Select(MessageRow.From);
+
+        Messages.Clear();
+        foreach (var r in rows) Messages.Add(r);
+    }
+
+    // ---- Commands ----
+    [RelayCommand]
+    private async Task ClearSearch() { SearchText = ""; await ReloadCurrentAsync(); }
+
+    [RelayCommand]
+    private async Task SyncNow() => await _sync.SyncAsync();
+
+    [RelayCommand]
+    private async Task Dashboard()
+    {
+        var w = new Views.DashboardWindow();
+        w.ShowDialog();
+        var id = w.SelectedMailboxId;
+        // A selection counts only if that mailbox is still in the list. Picking the mailbox
+        // already open just switches it to the inbox.
+        if (id.HasValue && Mailboxes.Any(m => m.Id == id.Value))
+        {
+            var target = Mailboxes.First(m => m.Id == id.Value);
+            if (CurrentMailbox?.Id != target.Id) CurrentMailbox = target;
+            SelectView("inbox");
+        }
+        await Task.CompletedTask;
+    }
+
+    [RelayCommand]
+    private void Settings() => new Views.SettingsWindow { Owner = null }.ShowDialog();
+
+    [RelayCommand]
+    private void TemporaryEmailSettings() => new Views.TemporaryEmailSettingsWindow { Owner = null }.ShowDialog();
+
+    [RelayCommand]
+    private void UserManual() => new Views.UserManualWindow { Owner = null }.Show();
+
+    [RelayCommand]
+    private void AddressBook() => new Views.AddressBookWindow { Owner = null }.ShowDialog();
+
+    [RelayCommand]
+    private void AiProviderSettings() => new Views.AiProviderSettingsWindow { Owner = null }.ShowDialog();
+
+    [RelayCommand]
+    private async Task PrefixRoutes()
+    {
+        new Views.PrefixRoutesWindow { Owner = null }.ShowDialog();
+        // ShowDialog blocks until the window closes, so the sync runs only after the user is done.
+        await SyncNow();
+    }
+
+    [RelayCommand]
+    private async Task AiClean()
+    {
+        var w = new Views.AiCleanWindow(CurrentMailbox?.Id) { Owner = null };
+        w.ShowDialog();
+        await SyncNow();
+    }
+
+    [RelayCommand]
+    private async Task ManageWhitelist()
+    {
+        new Views.WhitelistWindow(CurrentMailbox?.Id) { Owner = null }.ShowDialog();
+        await SyncNow();
+    }
+
+    [RelayCommand]
+    private void SignOut() => App.Current.SignOutAndForget();
+
+    [RelayCommand]
+    private async Task OpenAttachment(Models.AttachmentDto a)
+    {
+        if (a is null) return;
+        try
+        {
+            var data = SelectionIsOutgoing
+                ? await _api.DownloadSentAttachmentAsync(a.Id)
+                : await _api.DownloadAttachmentAsync(a.Id);
+            // The id prefix keeps attachments with the same file name apart in the shared
+            // directory.
+            var path = Path.Combine(AppPaths.AttachmentsDir, $"{a.Id}_{SafeName(a.FileName ?? "")}");
+            await File.WriteAllBytesAsync(path, data);
+            System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(path) { UseShellExecute = true });
+        }
+        catch (Exception ex) { System.Windows.MessageBox.Show("Couldn't open attachment: " + ex.Message); }
+    }
+
+    private void OnSyncCompleted(SyncResult result)
+    {
+        // Invoke runs the update on the UI thread and blocks the caller until it finishes.
+        Dispatcher(() =>
+        {
+            // Don't clobber a post-sync status (e.g. "Sent ✓") the user should see.
+            if (!_statusHoldUntil.HasValue || DateTime.UtcNow > _statusHoldUntil.Value)
+            {
+                StatusText = result.Ok
+                    ? $"Synced — {result.NewMessages} new, {result.Deleted} removed"
+                    : "Offline — showing cached mail";
+            }
+            UpdateBadge();
+            _ = ReloadCurrentAsync();
+        });
+    }
+
+    /// <summary>
+    /// The empty catch matters here, because an exception escaping an async void method is raised
+    /// on the dispatcher rather than returned to the caller.
+    /// </summary>
+    private async void UpdateBadge()
+    {
+        try
+        {
+            var unread = await _cache.GetUnreadByMailboxAsync();
+            // The badge shows the total across all mailboxes, so unread counts of 3 and 4 show as
+            // 7.
+            _tray.SetUnread(unread.Values.Sum());
+        }
+        catch { }
+    }
+
+    // ---- Reading pane ----
+    [RelayCommand]
+    private void ShowImages()
+    {
+        // The opt-in is keyed by message id, so another message still opens with its remote images
+        // blocked.
+        _showImagesFor.Add(_currentDetailId);   // only this message
+        HasBlockedImages = false;
+        RenderHtml?.Invoke(BuildReceivedDoc(_lastHtml, _lastText, _currentDetailId));
+    }
+
+    [RelayCommand]
+    private async Task SaveAllAttachments()
+    {
+        if (DetailAttachments.Count == 0) return;
+        var dlg = new Microsoft.Win32.OpenFolderDialog { Title = "Save all attachments to…" };
+        if (dlg.ShowDialog() != true) return;
+        int ok = 0;
+        // The list is copied first, because a change to the collection while a download is awaited
+        // would otherwise break the loop.
+        foreach (var a in DetailAttachments.ToList())
+        {
+            try
+            {
+                var data = SelectionIsOutgoing
+                    ? await _api.DownloadSentAttachmentAsync(a.Id)
+                    : await _api.DownloadAttachmentAsync(a.Id);
+                await File.WriteAllBytesAsync(Path.Combine(dlg.FolderName, SafeName(a.FileName)), data);
+                ok++;
+            }
+            catch { }
+        }
+        StatusText = $"Saved {ok} attachment(s).";
+    }
+
+    private static string SafeName(string name)
+    {
+        // Invalid characters become underscores, so "a/b:c.pdf" becomes "a_b_c.pdf", and a name
+        // that is empty or only whitespace becomes "attachment".
+        foreach (var c in Path.GetInvalidFileNameChars()) name = name.Replace(c, '_');
+        return string.IsNullOrWhiteSpace(name) ? "attachment" : name;
+    }
+
+    /// <summary>
+    /// Only quoted http or https URLs in src or background attributes count, so data: and cid:
+    /// sources never set this.
+    /// </summary>
+    private static bool HasRemoteImages(string html) =>
+        !string.IsNullOrEmpty(html) &&
+        System.Text.RegularExpressions.Regex.IsMatch(html,
+            "(src|background)\\s*=\\s*[\"']https?://",
+            System.Text.RegularExpressions.RegexOptions.IgnoreCase);
+
+    /// <summary>Removes sender-specified backgrounds and colors so the viewer's own
+    /// white/dark sheet wins: color-scheme metas, background/color declarations inside
+    /// embedded &lt;style&gt; blocks and inline style="" attributes, and background attributes.</summary>
+    private static string NeutralizeDarkBackgrounds(string html)
+    {
+        if (string.IsNullOrEmpty(html)) return html;
+
+        // Drop any explicit color-scheme meta.
+        html = ColorSchemeMetaRegex.Replace(html, "");
+
+        // Strip background/color declarations inside <style> blocks sent by the sender.
+        html = StyleBlockRegex.Replace(html, m => "<style>" + BgOrColorDeclInBlockRegex.Replace(m.Groups[1].Value, "") + "</style>");
+
+        // Strip background attributes and background/color declarations inside style="" attributes everywhere.
+        return TagRegex.Replace(html, m =>
+        {
+            var tag = BgAttrRegex.Replace(m.Value, "");
+            tag = StyleAttrRegex.Replace(tag, sm =>
+            {
+                // A match in group 1 means the value was double-quoted, so the cleaned value is
+                // written back with the same quote character and the tag stays well-formed.
+                char q = sm.Groups[1].Success ? '"' : '\'';
+                var inner = sm.Groups[1].Success ? sm.Groups[1].Value : sm.Groups[2].Value;
+                var cleaned = BgOrColorDeclRegex.Replace(inner, "").Trim().TrimEnd(';').Trim();
+                // If nothing is left after stripping, the whole attribute is dropped rather than
+                // left empty: style="color:red;" disappears, while style="color:red; margin:0"
+                // becomes style="margin:0".
+                return cleaned.Length > 0 ? "style=" + q + cleaned + q : "";
+            });
+            return tag;
+        });
+    }
+
+    private string BuildReceivedDoc(string html, string text, int messageId)
+    {
+        bool showImages = _showImagesFor.Contains(messageId);
+        // A plain-text body is HTML-encoded so that any markup in it shows as text, and null text
+        // gives an empty block.
+        var body = !string.IsNullOrWhiteSpace(html)
+            ? NeutralizeDarkBackgrounds(html)
+            : "<pre style='white-space:pre-wrap;font-family:Segoe UI,Arial,sans-serif'>" + System.Net.WebUtility.HtmlEncode(text ?? "") + "</pre>";
+
+        // Inline images (cid:) work regardless; remote images only when allowed.
+        foreach (var kv in _inlineImages)
+            body = body.Replace("cid:" + kv.Key, kv.Value, StringComparison.OrdinalIgnoreCase);
+
+        // Remote images load only after Show images was used for this message; otherwise the
+        // policy lets only data: sources through and any http(s) image is blocked.
+        var imgSrc = showImages ? "img-src * data:;" : "img-src data:;";
+        // The theme block sits inside the same head, and 'unsafe-inline' in style-src is what lets
+        // it and the remaining inline style attributes apply.
+        return $"<!doctype html><html><head><meta charset='utf-8'>\r\n<meta http-equiv='Content-Security-Policy' content=\"default-src 'none'; script-src 'none'; style-src 'unsafe-inline'; {imgSrc}\">\r\n{CurrentStyleBlock()}\r\n</head><body>{body}</body></html>";
+    }
+
+    /// <summary>Renders a document whose CSP blocks scripts and remote content.</summary>
+    private static string BuildDoc(string html, string text)
+    {
+        var body = !string.IsNullOrWhiteSpace(html)
+            ? NeutralizeDarkBackgrounds(html)
+            : "<pre style='white-space:pre-wrap;font-family:Segoe UI,Arial,sans-serif'>" + System.Net.WebUtility.HtmlEncode(text ?? "") + "</pre>";
+        return $"<!doctype html><html><head><meta charset='utf-8'>\r\n<meta http-equiv='Content-Security-Policy' content=\"default-src 'none'; script-src 'none'; style-src 'unsafe-inline'; img-src data:; form-action 'none';\">\r\n{CurrentStyleBlock()}\r\n</head><body>{body}</body></html>";
+    }
+
+    /// <summary>
+    /// The setting is read on every call, so a theme change affects the next render.
+    /// </summary>
+    private static bool IsDarkMode => App.Services.GetRequiredService<SettingsStore>().Current.DarkMode;
+
+    private static string CurrentStyleBlock() => IsDarkMode ? ForceDarkStyleBlock : ForceWhiteStyleBlock;
+
+    private static string EmptyDoc() => IsDarkMode
+        ? "<!doctype html><html><body style='font-family:Segoe UI;background:#12151C;color:#94A2B8;display:flex;align-items:center;justify-content:center;height:90vh;margin:0'>Select a message to read</body></html>"
+        : "<!doctype html><html><body style='font-family:Segoe UI;background:#fff;color:#6b7a99;display:flex;align-items:center;justify-content:center;height:90vh;margin:0'>Select a message to read</body></html>";
+
+    /// <summary>Rebuild the open reading pane so its wrapper matches the current theme.
+    /// NeutralizeDarkBackgrounds has no dependency on IsDarkMode, so the same body
+    /// renders against either theme.</summary>
+    public void RefreshReadingPaneTheme()
+    {
+        // With no message selected, the placeholder is shown in the current theme. Otherwise the
+        // message is reloaded so its wrapper matches the theme.
+        if (SelectedRow is null) { RenderHtml?.Invoke(EmptyDoc()); return; }
+        LoadDetailAsync(SelectedRow);
+    }
+
+    private static void Dispatcher(Action a) => System.Windows.Application.Current.Dispatcher.Invoke(a);
+}

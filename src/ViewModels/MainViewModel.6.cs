@@ -1,0 +1,117 @@
+using CommunityToolkit.Mvvm.ComponentModel;
+using CommunityToolkit.Mvvm.Input;
+using SelreLor.Desktop.Data;
+using SelreLor.Desktop.Models;
+using SelreLor.Desktop.Services;
+
+namespace SelreLor.Desktop.ViewModels;
+
+public partial class MainViewModel : ObservableObject
+{
+    /// <summary>
+    /// Refreshes the per-address mailbox list and the retention policy, then
+    /// re-selects the previously selected mailbox (or the server default on
+    /// first load).
+    /// </summary>
+    private async Task ReloadMailboxesAsync()
+    {
+        // Reads the cached list before the policy fetch, so a failed fetch never costs the
+        // mailboxes.
+        var mailboxes = await _cache.GetMailboxesAsync();
+        // A failed fetch leaves no policy rather than keeping the previous one.
+        try { _retention = await _api.GetRetentionAsync(); } catch { _retention = null; }
+        // Read before the list is cleared so the selection can be restored afterwards.
+        var previousId = CurrentMailbox?.Id ?? _settings.Current.DefaultMailboxId;
+        Mailboxes.Clear();
+        foreach (var mb in mailboxes) Mailboxes.Add(mb);
+        // Falls back from the previous mailbox to the server default, then to the first one; null
+        // only when the list is empty.
+        CurrentMailbox = mailboxes.FirstOrDefault(b => b.Id == previousId)
+            ?? mailboxes.FirstOrDefault(b => b.Id == _cache.ServerDefaultMailboxId)
+            ?? mailboxes.FirstOrDefault();
+    }
+
+    /// <summary>
+    /// Shows the "messages will be permanently deleted" banner when a cached
+    /// message falls before the retention policy's warning cutoff.
+    /// </summary>
+    private async Task UpdateRetentionBannerAsync(RetentionPolicyDto? pol)
+    {
+        try
+        {
+            var all = await _cache.GetAllAsync();
+            var current = CurrentFolderId == null ? null : all.Find(m => m.FolderId == CurrentFolderId);
+            var retDays = (await _settings.GetRetentionAsync()).RetentionDays;
+            // A retention setting of zero days always hides the banner.
+            if (current == null || pol == null || retDays == 0) { IsRetentionBannerVisible = false; return; }
+            IsRetentionBannerVisible = all.Any(m =>
+                !m.IsDeleted && !m.IsSpam && m.DownloadedUtc < pol.WarningCutoffUtc);
+        }
+        catch { IsRetentionBannerVisible = false; }
+    }
+
+    /// <summary>Debounced search: when the timer fires, short terms restore the folder list and longer ones run the search.</summary>
+    [RelayCommand]
+    private void GoSearch()
+    {
+        var term = (SearchText ?? "").Trim();
+
+        void OnSearchDebounceTick(object? sender, EventArgs e)
+        {
+            _searchDebounce.Stop();
+            // The handler removes itself so one tick runs it once.
+            _searchDebounce.Tick -= OnSearchDebounceTick;
+            // The term is captured when the command runs; under three characters after trimming,
+            // such as "ab", restores the folder list.
+            if (term.Length < 3) { _ = ReloadCurrentAsync(); return; }
+            Search();
+        }
+
+        _searchDebounce.Stop();
+        _searchDebounce.Tick += OnSearchDebounceTick;
+        _searchDebounce.Start();
+    }
+
+    private async Task RunSyncAsync()
+    {
+        IsSyncing = true;
+        var result = await _sync.SyncAsync();
+        await InvokeAsync(async () =>
+        {
+            IsSyncing = false;
+            IsOnline = result.Online;
+            await ReloadMailboxesAsync();
+            await ReloadCurrentAsync();
+            UpdateBadge();
+            StatusText = result.Online ? $"Synced {DateTime.Now:h:mm tt}" : "Offline — showing cached mail";
+
+            if (result.Online && result.NewMessages.Count > 0)
+            {
+                // Spam counts toward alerts only when NotifyForSpam is on.
+                var newOnes = result.NewMessages.Where(n => _settings.Current.NotifyForSpam || !n.Item2.IsSpam).ToList();
+                if (newOnes.Count > 0)
+                {
+                    // Play the new-mail tone.
+                    _sound.Play(SelreLor.Desktop.Services.SoundEvent.NewMail);
+                    var quiet = SelreLor.Desktop.Services.SoundService.IsQuiet(_settings.Current);
+                    // Quiet hours and the notification setting gate only the tray notice.
+                    if (_settings.Current.NotificationsEnabled && !quiet)
+                    {
+                        // A single message gets a notice that opens it; several get only a count.
+                        if (newOnes.Count == 1)
+                        {
+                            var n = newOnes[0];
+                            _tray.Notify("New message",
+                                $"{n.Item2.FromName ?? n.Item2.FromAddress}: {n.Item2.Subject}",
+                                () => OpenMessageAsync(n.Item1, n.Item2.Id));
+                        }
+                        else
+                        {
+                            _tray.Notify("New mail", $"{newOnes.Count} new messages", null);
+                        }
+                    }
+                }
+            }
+        });
+    }
+}
