@@ -7,6 +7,6 @@ public class ApiException : Exception
     /// </summary>
     public bool IsAuthError { get; }
     public bool IsOffline { get; }
-    public ApiException(string message, bool isAuthError = false, bool isOffline = false)
-        : base(message) { IsAuthError = isAuthError; IsOffline = isOffline; }
+    public ApiException(string message, bool isAuth = false, bool isNetwork = false)
+        : base(message) { IsAuthError = isAuth; IsOffline = isNetwork; }
 }
