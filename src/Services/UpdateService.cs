@@ -127,3 +127,21 @@ public class UpdateService
         Converters = { new JsonStringEnumConverter() }
     };
 }
+
+/// <summary>What the server's api/v1/app/version answers: the newest installer build.</summary>
+public class UpdateManifest
+{
+    public string? Version { get; set; }
+    public string? Url { get; set; }
+    public string? Notes { get; set; }
+    public bool Mandatory { get; set; }
+}
+
+public class UpdateCheckResult
+{
+    public bool UpdateAvailable { get; set; }
+    public UpdateManifest? Manifest { get; set; }
+    public Version Current { get; set; } = new(0, 0, 0);
+    /// <summary>True when the server couldn't be asked or gave no usable answer.</summary>
+    public bool CheckFailed { get; set; }
+}
