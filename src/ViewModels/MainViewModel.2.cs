@@ -13,16 +13,6 @@ using SelreLor.Desktop.Views;
 
 namespace SelreLor.Desktop.ViewModels;
 
-/// <summary>A folder in the display order the shell list shows. Nested folders keep a
-/// Depth so the shell can indent them under their parent.</summary>
-public class FolderRow
-{
-    public CachedFolder Folder { get; init; } = null!;
-    public int Id => Folder.Id;
-    public string Name => Folder.Name;
-    public int Depth { get; init; }
-}
-
 public partial class MainViewModel : ObservableObject
 {
     /// <summary>Walk the mailbox's folder tree depth-first into a flat, depth-tagged list.

@@ -6,47 +6,6 @@ namespace SelreLor.Desktop.ViewModels;
 /// <summary>The main message window: the current mailbox's folders with a reader.</summary>
 public partial class MainViewModel : ObservableObject
 {
-    // Context strip above the reader — the selected message at a glance.
-    [ObservableProperty] private string detailTo = string.Empty;
-    [ObservableProperty] private string detailDate = string.Empty;
-    [ObservableProperty] private bool selectionIsSpam;
-    [ObservableProperty] private bool selectionIsDeleted;
-    [ObservableProperty] private bool selectionIsOutgoing;
-    [ObservableProperty] private bool selectionCanReply;
-    // Per-message due date, set from the reader strip.
-    [ObservableProperty] private DateTime? selectionDueDate;
-    [ObservableProperty] private bool selectionDueIsOpen;
-    [ObservableProperty] private string selectionDueLabel = string.Empty;
-    [ObservableProperty] private string selectionDueNote = string.Empty;
-    // Spoof guard: flags the open message when its sender looks spoofed.
-    [ObservableProperty] private bool selectionIsSpoofSuspected;
-    [ObservableProperty] private string spoofBannerText = string.Empty;
-    // Show-images affordance: this message has remote images withheld.
-    [ObservableProperty] private bool hasBlockedImages;
-    // The open message's sender is a known contact.
-    [ObservableProperty] private bool selectionSenderIsContact;
-    // The open message's sender.
-    [ObservableProperty] private string? selectionSenderAddress = string.Empty;
-    [ObservableProperty] private string? selectionSenderName = string.Empty;
-    // List-Unsubscribe: off until the open message advertises it.
-    [ObservableProperty] private bool selectionUnsubscribeAvailable;
-    [ObservableProperty] private bool selectionUnsubscribeOneClick;
-    [ObservableProperty] private string? selectionUnsubscribeHttpUrl = string.Empty;
-    [ObservableProperty] private string? selectionUnsubscribeMailtoUrl = string.Empty;
-
-    // Folder counts for the left menu.
-    [ObservableProperty] private int inboxCount;
-    [ObservableProperty] private int unreadCount;
-    [ObservableProperty] private int spamCount;
-    [ObservableProperty] private int trashCount;
-    // Mail saved from "Delete forever" that is still recoverable.
-    [ObservableProperty] private int pendingDeletionCount;
-    [ObservableProperty] private bool hasPendingDeletion;
-    [ObservableProperty] private string pendingDeletionWarning = string.Empty;
-    [ObservableProperty] private int flaggedCount;
-    [ObservableProperty] private int outboxCount;
-    [ObservableProperty] private int tempCount;
-
     partial void OnCurrentMailboxChanged(CachedMailbox? value)
     {
         // Re-selecting the mailbox that was last switched to only reloads it. Going from no
