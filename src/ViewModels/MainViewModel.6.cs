@@ -29,7 +29,18 @@ public partial class MainViewModel : ObservableObject
         CurrentMailbox = mailboxes.FirstOrDefault(b => b.Id == previousId)
             ?? mailboxes.FirstOrDefault(b => b.Id == _cache.ServerDefaultMailboxId)
             ?? mailboxes.FirstOrDefault();
+        await UpdateRetentionBannerAsync(_retention);
     }
+
+    [ObservableProperty] private bool isRetentionBannerVisible;
+
+    partial void OnCurrentFolderIdChanged(int? value) => _ = UpdateRetentionBannerAsync(_retention);
+
+    partial void OnSearchTextChanged(string value) => GoSearch();
+
+    /// <summary>Runs UI work on the UI thread, for callers coming back from a background task.</summary>
+    private static Task InvokeAsync(Func<Task> work) =>
+        System.Windows.Application.Current.Dispatcher.InvokeAsync(work).Task.Unwrap();
 
     /// <summary>
     /// Shows the "messages will be permanently deleted" banner when a cached

@@ -112,7 +112,7 @@ public partial class MainViewModel : ObservableObject
 
     public const int SearchMinimumLength = 3;
 
-    private DispatcherTimer? _searchDebounce;
+    private readonly DispatcherTimer _searchDebounce = new() { Interval = TimeSpan.FromMilliseconds(400) };
 
     [ObservableProperty] private bool hasSelection;
     [ObservableProperty] private bool selectionIsSpam;
