@@ -49,7 +49,7 @@ public partial class MainViewModel : ObservableObject
     private async Task ClearSearch() { SearchText = ""; await ReloadCurrentAsync(); }
 
     [RelayCommand]
-    private async Task SyncNow() => await _sync.SyncAsync();
+    private async Task SyncNow() => await RunSyncAsync();
 
     [RelayCommand]
     private async Task Dashboard()
@@ -127,6 +127,9 @@ public partial class MainViewModel : ObservableObject
         catch (Exception ex) { System.Windows.MessageBox.Show("Couldn't open attachment: " + ex.Message); }
     }
 
+    /// <summary>Until this time a background sync leaves StatusText alone.</summary>
+    private DateTime? _statusHoldUntil;
+
     private void OnSyncCompleted(SyncResult result)
     {
         // Invoke runs the update on the UI thread and blocks the caller until it finishes.
@@ -135,12 +138,14 @@ public partial class MainViewModel : ObservableObject
             // Don't clobber a post-sync status (e.g. "Sent ✓") the user should see.
             if (!_statusHoldUntil.HasValue || DateTime.UtcNow > _statusHoldUntil.Value)
             {
-                StatusText = result.Ok
-                    ? $"Synced — {result.NewMessages} new, {result.Deleted} removed"
+                StatusText = result.Online
+                    ? $"Synced — {result.NewMessages.Count} new, {result.Deleted} removed"
                     : "Offline — showing cached mail";
             }
+            IsSyncing = false;
+            IsOnline = result.Online;
             UpdateBadge();
-            _ = ReloadCurrentAsync();
+            _ = ReloadMailboxesAsync();
         });
     }
 
@@ -245,6 +250,24 @@ public partial class MainViewModel : ObservableObject
             return tag;
         });
     }
+
+    private const System.Text.RegularExpressions.RegexOptions RxOptions =
+        System.Text.RegularExpressions.RegexOptions.IgnoreCase | System.Text.RegularExpressions.RegexOptions.Compiled;
+    private static readonly System.Text.RegularExpressions.Regex ColorSchemeMetaRegex =
+        new(@"<meta\b[^>]*\bname\s*=\s*[""']?(color-scheme|supported-color-schemes)\b[^>]*>", RxOptions);
+    private static readonly System.Text.RegularExpressions.Regex StyleBlockRegex =
+        new(@"<style\b[^>]*>(.*?)</style\s*>", RxOptions | System.Text.RegularExpressions.RegexOptions.Singleline);
+    /// <summary>background, background-color, background-image and color, but not e.g. border-color.</summary>
+    private static readonly System.Text.RegularExpressions.Regex BgOrColorDeclInBlockRegex =
+        new(@"(?<![-\w])(background(-color|-image)?|color)\s*:[^;}]*;?", RxOptions);
+    private static readonly System.Text.RegularExpressions.Regex BgOrColorDeclRegex =
+        new(@"(?<![-\w])(background(-color|-image)?|color)\s*:[^;]*;?", RxOptions);
+    private static readonly System.Text.RegularExpressions.Regex TagRegex = new(@"<[a-z][^>]*>", RxOptions);
+    private static readonly System.Text.RegularExpressions.Regex BgAttrRegex =
+        new(@"\s(background|bgcolor)\s*=\s*(""[^""]*""|'[^']*'|[^\s>]+)", RxOptions);
+    /// <summary>Group 1 holds a double-quoted value, group 2 a single-quoted one.</summary>
+    private static readonly System.Text.RegularExpressions.Regex StyleAttrRegex =
+        new(@"(?<=\s)style\s*=\s*(?:""([^""]*)""|'([^']*)')", RxOptions);
 
     private string BuildReceivedDoc(string html, string text, int messageId)
     {
