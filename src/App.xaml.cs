@@ -317,7 +317,7 @@ public partial class App : Application
         Services.GetRequiredService<ApiClient>().Configure("", null);
         _tray?.Hide();
         // ToList copies first because closing a window changes Windows during the loop.
-        foreach (var w in Windows.OfType<MainWindow>().ToList()) w.Close();
+        foreach (var w in Windows.OfType<MainWindow>().ToList()) w.ForceClose();
         ShowLogin();
     }
 

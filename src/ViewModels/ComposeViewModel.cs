@@ -164,7 +164,7 @@ namespace SelreLor.Desktop.ViewModels
         public void UseAiComposeResult() => RequestInsertHtml?.Invoke(ToHtml(AiComposeResult));
         public void UseAiReplyResult() => RequestInsertHtml?.Invoke(ToHtml(AiReplyResult));
 
-        public ComposeViewModel(int mailboxId, DraftType mode, int? originalId, DraftDto? draft = null)
+        public ComposeViewModel(int mailboxId, DraftType mode, int? originalId = null, DraftDto? draft = null)
         {
             _mode = mode;
             _originalId = originalId;

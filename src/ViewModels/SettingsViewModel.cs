@@ -157,7 +157,7 @@ public partial class SettingsViewModel : ObservableObject
         s.AutoCheckUpdates = AutoCheckUpdates;
         s.CrashTelemetryEnabled = CrashTelemetryEnabled;
         _store.Save(s);
-        await App.Current.CheckForUpdatesAsync(manual: false);
+        await App.Current.CheckForUpdatesAsync(silent: false);
     }
 
     // Self-service repair when something about the install is missing or wrong.
