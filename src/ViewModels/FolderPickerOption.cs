@@ -1,0 +1,4 @@
+namespace SelreLor.Desktop.ViewModels;
+
+/// <summary>A folder offered as a parent in the folder dialog.</summary>
+public record FolderPickerOption(int Id, string Name);
