@@ -9,7 +9,7 @@ public static class AppPaths
 {
     /// <summary>Null for the default profile.</summary>
     public static string? ProfileName { get; private set; }
-    public static string RootDir { get; private set; } = "";
+    private static string RootDir { get; set; } = "";
     public static string DataDir { get; private set; } = "";
 
     public static string CacheDb => Path.Combine(DataDir, "cache.db");

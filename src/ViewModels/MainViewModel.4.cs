@@ -145,7 +145,8 @@ public partial class MainViewModel : ObservableObject
             IsSyncing = false;
             IsOnline = result.Online;
             UpdateBadge();
-            _ = ReloadMailboxesAsync();
+            // The first sync after sign-in is what brings the mailboxes into the cache.
+            _ = Mailboxes.Count == 0 ? ReloadMailboxesAsync() : ReloadCurrentAsync();
         });
     }
 
