@@ -34,7 +34,7 @@ public class HtmlEditorControl : UserControl
             _web.NavigationCompleted += async (_, _) =>
             {
                 _ready = true;
-                await _web.ExecuteScriptAsync("document.body.innerHTML = " + JsonSerializer.Serialize(_html));
+                await ShowAsync(_html);
             };
             _web.NavigateToString(Page);
         }
@@ -44,8 +44,11 @@ public class HtmlEditorControl : UserControl
     public void SetHtml(string html)
     {
         _html = html;
-        if (_ready) _ = _web.ExecuteScriptAsync("document.body.innerHTML = " + JsonSerializer.Serialize(html));
+        if (_ready) _ = ShowAsync(html);
     }
+
+    private Task<string> ShowAsync(string html) =>
+        _web.ExecuteScriptAsync("document.body.innerHTML = " + JsonSerializer.Serialize(html));
 
     public async Task<string> GetHtmlAsync()
     {
