@@ -77,6 +77,12 @@ public partial class MainViewModel : ObservableObject
             };
             rows = ApplyFilters(msgs.OrderByDescending(m => m.DownloadedUtc).Select(MessageRow.From));
         }
+        ReplaceRows(rows);
+    }
+
+    /// <summary>Shows these rows in place of the list, keeping the selected message selected.</summary>
+    private void ReplaceRows(IEnumerable<MessageRow> rows)
+    {
         // Outbox rows use LocalId as Id, which can equal a message Id. Selection is therefore
         // matched on both Id and IsOutgoing. If no row matches, SelectedRow becomes null.
         var selId = SelectedRow?.Id;
@@ -311,13 +317,11 @@ public partial class MainViewModel : ObservableObject
     private async Task LoadUnifiedAsync()
     {
         Title = "All inboxes";
-        Messages.Clear();
         var all = new List<CachedMessage>();
         foreach (var mb in Mailboxes)
             all.AddRange((await _cache.GetMessagesAsync(mb.Id))
                 .Where(m => !m.IsDeleted && !m.IsSpam && !m.FolderId.HasValue));
-        foreach (var r in ApplyFilters(all.OrderByDescending(m => m.DownloadedUtc).Select(MessageRow.From)))
-            Messages.Add(r);
+        ReplaceRows(ApplyFilters(all.OrderByDescending(m => m.DownloadedUtc).Select(MessageRow.From)));
     }
 
     private async Task LoadTempAsync()

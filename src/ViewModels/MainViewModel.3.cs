@@ -546,7 +546,7 @@ public partial class MainViewModel : ObservableObject
         // Reloaded from the cache so the list, counts and badge reflect the new read state at
         // once.
         _mailboxMessages = await _cache.GetMessagesAsync(CurrentMailbox!.Id);
-        RebuildList();
+        Refresh();
         RecomputeCounts();
         UpdateBadge();
         // Failures are ignored, and the local read state stays as set.
@@ -594,7 +594,7 @@ public partial class MainViewModel : ObservableObject
 
         await _cache.UpdateMessageAsync(id, localMutate);
         _mailboxMessages = await _cache.GetMessagesAsync(CurrentMailbox!.Id);
-        RebuildList();
+        Refresh();
         RecomputeCounts();
         UpdateBadge();
         try { await apiCall(); }

@@ -305,7 +305,7 @@ public partial class MainViewModel : ObservableObject
         foreach (var f in FlattenFolderTree(folders)) Folders.Add(f);
         // The list and counts are rebuilt only after both cached lists and the folders are
         // replaced, so they never mix two mailboxes.
-        RebuildList();
+        Refresh();
         RecomputeCounts();
     }
 
