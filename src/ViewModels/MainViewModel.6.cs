@@ -65,20 +65,22 @@ public partial class MainViewModel : ObservableObject
     [RelayCommand]
     private void GoSearch()
     {
-        var term = (SearchText ?? "").Trim();
-
         void OnSearchDebounceTick(object? sender, EventArgs e)
         {
             _searchDebounce.Stop();
             // The handler removes itself so one tick runs it once.
             _searchDebounce.Tick -= OnSearchDebounceTick;
-            // The term is captured when the command runs; under three characters after trimming,
+            // The term is read when the timer fires; under three characters after trimming,
             // such as "ab", restores the folder list.
+            var term = (SearchText ?? "").Trim();
             if (term.Length < 3) { _ = ReloadCurrentAsync(); return; }
             Search();
         }
 
+        // The handler captures nothing but this view model, so each keystroke's handler equals the
+        // last one's and replaces it instead of adding another.
         _searchDebounce.Stop();
+        _searchDebounce.Tick -= OnSearchDebounceTick;
         _searchDebounce.Tick += OnSearchDebounceTick;
         _searchDebounce.Start();
     }
