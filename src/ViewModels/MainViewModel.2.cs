@@ -300,6 +300,7 @@ public partial class MainViewModel : ObservableObject
     [RelayCommand]
     private void SelectView(string view)
     {
+        _searchShown = false;
         CurrentView = view;
         // Switching views always leaves folder mode.
         CurrentFolderId = null;
@@ -408,6 +409,7 @@ public partial class MainViewModel : ObservableObject
     private void SelectFolder(FolderRow folder)
     {
         if (folder is null) return;
+        _searchShown = false;
         CurrentView = "folder";
         CurrentFolderId = folder.Id;
         RebuildList();

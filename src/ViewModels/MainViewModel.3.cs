@@ -402,6 +402,7 @@ public partial class MainViewModel : ObservableObject
             CurrentMailbox = target;
 
         // Switches to the Inbox root before reloading so the target message is in the list.
+        _searchShown = false;
         CurrentView = "inbox";
         CurrentFolderId = null;
         await ReloadCurrentAsync();

@@ -8,10 +8,14 @@ namespace SelreLor.Desktop.ViewModels;
 
 public partial class MainViewModel : ObservableObject
 {
+    /// <summary>Search results are showing, so a rebuild of the list runs the search again.</summary>
+    private bool _searchShown;
+
     // ---- Commands ----
     [RelayCommand]
     private async Task Search()
     {
+        _searchShown = !string.IsNullOrWhiteSpace(SearchText);
         // With no mailbox or a blank term, searching just reloads the normal view.
         if (CurrentMailbox is null || string.IsNullOrWhiteSpace(SearchText)) { await ReloadCurrentAsync(); return; }
         Title = "Search: " + SearchText;
@@ -20,9 +24,8 @@ public partial class MainViewModel : ObservableObject
         try
         {
             var results = await _api.SearchAsync(CurrentMailbox.Id, SearchText.Trim());
-            Messages.Clear();
             // A null result counts as no matches, which leaves the list empty.
-            foreach (var r in results ?? new()) Messages.Add(MessageRow.From(r));
+            ReplaceRows((results ?? new()).Select(MessageRow.From));
         }
         catch { LocalSearch(); }
     }
@@ -40,8 +43,7 @@ public partial class MainViewModel : ObservableObject
             .OrderByDescending(m => m.DownloadedUtc)
             .Select(MessageRow.From);
 
-        Messages.Clear();
-        foreach (var r in rows) Messages.Add(r);
+        ReplaceRows(rows);
     }
 
     // ---- Commands ----

@@ -311,6 +311,7 @@ public partial class MainViewModel : ObservableObject
 
     private void Refresh()
     {
+        if (_searchShown) { _ = Search(); return; }
         switch (CurrentView)
         {
             // These views load their own data without being awaited. Every other view is rebuilt
