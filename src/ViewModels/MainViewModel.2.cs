@@ -62,10 +62,11 @@ public partial class MainViewModel : ObservableObject
             };
             // The cast gives every switch arm the same IEnumerable type.
             var msgs = (IEnumerable<CachedMessage>)_mailboxMessages;
+            var readingId = ReadingId;
             msgs = CurrentView switch
             {
                 "inbox" => msgs.Where(m => !m.IsDeleted && !m.IsSpam && !m.FolderId.HasValue),
-                "unread" => msgs.Where(m => !m.IsDeleted && !m.IsSpam && !m.IsRead),
+                "unread" => msgs.Where(m => !m.IsDeleted && !m.IsSpam && (!m.IsRead || m.Id == readingId)),
                 "spam" => msgs.Where(m => !m.IsDeleted && m.IsSpam),
                 "trash" => msgs.Where(m => m.IsDeleted),
                 "pending" => _retention is { Enabled: true } p

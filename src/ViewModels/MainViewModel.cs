@@ -97,10 +97,14 @@ public partial class MainViewModel : ObservableObject
     [ObservableProperty] private bool groupByConversation;
     [ObservableProperty] private int selectedCount;
 
+    /// <summary>The received message being read, which stays listed after opening marks it read.</summary>
+    private int? ReadingId => SelectedRow is { IsOutgoing: false } row ? row.Id : null;
+
     private IEnumerable<MessageRow> ApplyFilters(IEnumerable<MessageRow> rows)
     {
         // Both filters can be on at once, and then a row must pass each of them.
-        if (FilterUnreadOnly) rows = rows.Where(r => !r.IsRead);
+        var readingId = ReadingId;
+        if (FilterUnreadOnly) rows = rows.Where(r => !r.IsRead || r.Id == readingId);
         if (FilterAttachmentsOnly) rows = rows.Where(r => r.HasAttachments);
         return rows;
     }
