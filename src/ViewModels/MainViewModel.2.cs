@@ -81,6 +81,9 @@ public partial class MainViewModel : ObservableObject
         ReplaceRows(rows);
     }
 
+    /// <summary>True while a rebuild selects the open message again, which doesn't mark it read.</summary>
+    private bool _reselecting;
+
     /// <summary>Shows these rows in place of the list, keeping the selected message selected.</summary>
     private void ReplaceRows(IEnumerable<MessageRow> rows)
     {
@@ -90,7 +93,9 @@ public partial class MainViewModel : ObservableObject
         var wasOutgoing = SelectedRow?.IsOutgoing ?? false;
         Messages.Clear();
         foreach (var r in rows) Messages.Add(r);
+        _reselecting = true;
         SelectedRow = Messages.FirstOrDefault(r => r.Id == selId && r.IsOutgoing == wasOutgoing);
+        _reselecting = false;
     }
 
     private void RecomputeCounts()
@@ -348,7 +353,9 @@ public partial class MainViewModel : ObservableObject
         catch { }
         // If the load fails the list stays empty, and the previous selection is kept only if its
         // Id is still shown.
+        _reselecting = true;
         SelectedRow = Messages.FirstOrDefault(r => r.Id == selId);
+        _reselecting = false;
     }
 
     private async Task LoadOutboxAsync()

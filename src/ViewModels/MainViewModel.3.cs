@@ -13,6 +13,8 @@ public partial class MainViewModel : ObservableObject
     /// <summary>Loads the reading pane for the selected row.</summary>
     private async Task LoadDetailAsync(MessageRow? row)
     {
+        // Read before any await: only a rebuild's own selection sets it.
+        bool reselected = _reselecting;
         HasSelection = row is not null;
         DetailAttachments.Clear();
         // Reset the sender-extras state — the new selection's own state is
@@ -136,7 +138,7 @@ public partial class MainViewModel : ObservableObject
             HasBlockedImages = HasRemoteImages(full.HtmlBody) && !_showImagesFor.Contains(row.Id);
             RenderHtml?.Invoke(BuildReceivedDoc(full.HtmlBody, full.TextBody, row.Id));
             // Opening a message marks it read. For a temp row this also reloads the temp list.
-            if (!full.IsRead) await ToggleReadAsync(row.Id, true);
+            if (!full.IsRead && !reselected) await ToggleReadAsync(row.Id, true);
             // Runs after rendering, so the body doesn't wait on the contact and unsubscribe calls.
             await RefreshSenderExtrasAsync(row.Id, full.FromAddress, full.FromName);
             return;
@@ -212,7 +214,7 @@ public partial class MainViewModel : ObservableObject
         _lastText = text;
         HasBlockedImages = HasRemoteImages(html) && !_showImagesFor.Contains(row.Id);
         RenderHtml?.Invoke(BuildReceivedDoc(html, text, row.Id));
-        if (!m.IsRead) await ToggleReadAsync(row.Id, true);
+        if (!m.IsRead && !reselected) await ToggleReadAsync(row.Id, true);
         await RefreshSenderExtrasAsync(row.Id, m.FromAddress, m.FromName);
     }
 
