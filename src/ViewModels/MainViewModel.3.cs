@@ -90,7 +90,6 @@ public partial class MainViewModel : ObservableObject
             _currentDetailId = row.Id;
             ApplyDue(full.DueDate, full.DueCompletedUtc.HasValue);
             SelectionDueNote = full.DueNote ?? "";
-            SelectionDueNote = full.DueNote ?? "";
             // Cleared before repopulating so cid images from the previous message can't resolve in
             // this one.
             _inlineImages.Clear();
@@ -173,6 +172,7 @@ public partial class MainViewModel : ObservableObject
                     m.IsSpoofSuspected = full.IsSpoofSuspected;
                     m.SpoofReasons = full.SpoofReasons;
                     ApplyDue(full.DueDate, full.DueCompletedUtc.HasValue);
+                    SelectionDueNote = full.DueNote ?? "";
                     // Cache the body only if it wasn't fetched before.
                     if (!m.BodyFetched)
                         await _cache.SaveMessageBodyAsync(row.Id, full.HtmlBody, full.TextBody, full.CcAddresses, full.SpoofReasons);
