@@ -60,9 +60,10 @@ public partial class MainViewModel : ObservableObject
             DetailFrom = cached.FromName ?? cached.FromAddress ?? "";
             DetailTo = cached.ToAddresses ?? "";
             DetailDate = cached.SentUtc.ToLocalTime().ToString("f");
-            // Sent mail carries no spam, trash, spoof or due state, so any values left from the
-            // previous selection are cleared.
+            // Sent mail carries no spam, trash, spoof, blocked-image or due state, so any values left
+            // from the previous selection are cleared.
             SelectionIsSpam = false;
+            HasBlockedImages = false;
             SelectionIsDeleted = false;
             SelectionIsSpoofSuspected = false;
             SpoofBannerText = "";
