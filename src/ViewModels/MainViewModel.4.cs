@@ -149,6 +149,34 @@ public partial class MainViewModel : ObservableObject
             UpdateBadge();
             // The first sync after sign-in is what brings the mailboxes into the cache.
             _ = Mailboxes.Count == 0 ? ReloadMailboxesAsync() : ReloadCurrentAsync();
+            // Every sync ends here, timed, realtime and Sync now alike, so new mail is announced once.
+            if (result.Online && result.NewMessages.Count > 0)
+            {
+                // Spam counts toward alerts only when NotifyForSpam is on.
+                var newOnes = result.NewMessages.Where(n => _settings.Current.NotifyForSpam || !n.Item2.IsSpam).ToList();
+                if (newOnes.Count > 0)
+                {
+                    // Play the new-mail tone.
+                    _sound.Play(SelreLor.Desktop.Services.SoundEvent.NewMail);
+                    var quiet = SelreLor.Desktop.Services.SoundService.IsQuiet(_settings.Current);
+                    // Quiet hours and the notification setting gate only the tray notice.
+                    if (_settings.Current.NotificationsEnabled && !quiet)
+                    {
+                        // A single message gets a notice that opens it; several get only a count.
+                        if (newOnes.Count == 1)
+                        {
+                            var n = newOnes[0];
+                            _tray.Notify("New message",
+                                $"{n.Item2.FromName ?? n.Item2.FromAddress}: {n.Item2.Subject}",
+                                () => OpenMessageAsync(n.Item1, n.Item2.Id));
+                        }
+                        else
+                        {
+                            _tray.Notify("New mail", $"{newOnes.Count} new messages", null);
+                        }
+                    }
+                }
+            }
         });
     }
 
