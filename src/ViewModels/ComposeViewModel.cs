@@ -171,8 +171,8 @@ namespace SelreLor.Desktop.ViewModels
             _draft = draft;
             DraftId = draft?.Id;
             CanChangeFrom = mode == DraftType.New;
-            // A constructor can't await, so both loads run in the background and fill the bound
-            // properties after construction.
+            // A constructor can't await, so both loads start here without waiting; cache reads
+            // may finish before it returns.
             _ = InitAsync(mailboxId);
             _ = LoadAiProvidersAsync();
         }

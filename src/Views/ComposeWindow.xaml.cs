@@ -41,6 +41,8 @@ public partial class ComposeWindow : Window
         });
 
         _vm.SeedBody += html => Dispatcher.Invoke(() => Editor.SetHtml(html));
+        // The view model's loads may have raised SeedBody before this window subscribed.
+        Editor.SetHtml(_vm.InitialBodyHtml);
         // The incoming HTML is put in front of the current body, so existing text stays below it.
         _vm.RequestInsertHtml += html => Dispatcher.InvokeAsync(async () =>
         {
