@@ -203,6 +203,13 @@ namespace SelreLor.Desktop.ViewModels
             if (_mode != DraftType.New && _originalId is int id)
             {
                 var orig = await _cache.GetMessageAsync(id);
+                // Temporary-address mail is never cached, so its original comes from the server.
+                try
+                {
+                    if (orig is null && await _api.GetMessageAsync(id) is { } full)
+                        orig = new CachedMessage { FromName = full.FromName, FromAddress = full.FromAddress, Subject = full.Subject };
+                }
+                catch { /* offline — the fields stay empty, as for an unknown original */ }
                 var origSubject = orig?.Subject ?? "";
                 // Only forwards let the user edit recipients. A reply goes to the original sender.
                 ShowRecipients = _mode == DraftType.Forward;
