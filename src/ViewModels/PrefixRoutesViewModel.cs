@@ -49,13 +49,14 @@ public partial class PrefixRoutesViewModel : ObservableObject
         {
             Mailboxes.Add(m);
         }
+        var before = SelectedMailbox;
         SelectedMailbox = Mailboxes.FirstOrDefault();
         // ShowMailboxPicker is computed from Mailboxes and raises no change itself, so it is
         // announced once the list is filled.
         OnPropertyChanged(nameof(ShowMailboxPicker));
         // Setting the selection above reloads only when the value actually changes, so this call
-        // still runs a load when it stays null or the same.
-        await LoadAsync();
+        // runs the load only when it stays null or the same.
+        if (SelectedMailbox == before) await LoadAsync();
     }
 
     private async Task LoadAsync()
