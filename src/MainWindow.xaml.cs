@@ -158,6 +158,8 @@ public partial class MainWindow : Window
             e.Cancel = true;
             Hide();
         }
+        // With the tray setting off, closing the window ends the app once this close is done.
+        else if (!_reallyExit) Dispatcher.InvokeAsync(App.Current.ExitApp);
     }
 
     private void ApplyGrouping()
