@@ -77,17 +77,3 @@ public class BoolToWeightConverter : IValueConverter
         => value is bool b && !b ? FontWeights.Bold : FontWeights.Normal;
     public object ConvertBack(object value, Type t, object p, System.Globalization.CultureInfo c) => throw new NotSupportedException();
 }
-
-public class UnreadToBrushConverter : IValueConverter
-{
-    public object Convert(object value, Type t, object p, System.Globalization.CultureInfo c)
-    {
-        // Looked up at convert time, with a fixed fallback when there is no Application or the
-        // resource is missing.
-        if (value is bool b && !b)
-            return (System.Windows.Application.Current?.TryFindResource("UnreadRow") as Brush)
-                ?? new SolidColorBrush(Color.FromRgb(251, 253, 255));
-        return Brushes.Transparent;
-    }
-    public object ConvertBack(object value, Type t, object p, System.Globalization.CultureInfo c) => throw new NotSupportedException();
-}
