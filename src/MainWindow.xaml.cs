@@ -270,6 +270,9 @@ public partial class MainWindow : Window
         menu.IsOpen = true;
     }
 
+    // A folder picked in the "Move to folder" popup closes it; the button's command does the move.
+    private void MoveToFolder_Click(object sender, RoutedEventArgs e) => MoveToggle.IsChecked = false;
+
     private System.Windows.Point _dragStart;
     private void MessageList_MouseDown(object sender, MouseButtonEventArgs e) => _dragStart = e.GetPosition(null);
     private void MessageList_PreviewMouseMove(object sender, System.Windows.Input.MouseEventArgs e)
