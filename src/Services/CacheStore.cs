@@ -162,12 +162,14 @@ public class CacheStore
     /// <summary>
     /// Merges a mailbox's changed messages into the cache. Cached bodies are kept, since a summary
     /// carries none. On a first (full) sync, cached messages the server no longer lists are dropped.
-    /// Each message new to the cache adds its sender to the autocomplete contacts.
+    /// Each message new to the cache adds its sender to the autocomplete contacts. A reconcile runs
+    /// as one write transaction, so one running beside it waits and then finds the rows it added.
     /// </summary>
     /// <returns>The messages new to the cache, and how many were dropped.</returns>
     public async Task<(List<CachedMessage> Added, int Removed)> ReconcileMessagesAsync(int mailboxId, List<MessageSummaryDto> messages, bool firstSync)
     {
         await using var db = new CacheDb();
+        await using var tx = await db.Database.BeginTransactionAsync();
         var cached = await db.Messages.Where(m => m.MailboxId == mailboxId).ToDictionaryAsync(m => m.Id);
         var added = new List<CachedMessage>();
         foreach (var dto in messages)
@@ -222,6 +224,7 @@ public class CacheStore
         }
 
         await db.SaveChangesAsync();
+        await tx.CommitAsync();
         return (added, removed);
     }
 
@@ -238,10 +241,12 @@ public class CacheStore
         return await db.Sent.FindAsync(id);
     }
 
-    /// <summary>Mirrors the server's full sent list for a mailbox, keeping fetched bodies.</summary>
+    /// <summary>Mirrors the server's full sent list for a mailbox, keeping fetched bodies; one write
+    /// transaction, as ReconcileMessagesAsync.</summary>
     public async Task ReconcileSentAsync(int mailboxId, List<SentSummaryDto> sent)
     {
         await using var db = new CacheDb();
+        await using var tx = await db.Database.BeginTransactionAsync();
         var cached = await db.Sent.Where(s => s.MailboxId == mailboxId).ToDictionaryAsync(s => s.Id);
         foreach (var dto in sent)
         {
@@ -254,6 +259,7 @@ public class CacheStore
         }
         db.Sent.RemoveRange(cached.Values);
         await db.SaveChangesAsync();
+        await tx.CommitAsync();
     }
 
     public async Task SaveSentBodyAsync(SentDetailDto full)

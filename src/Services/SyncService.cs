@@ -105,10 +105,14 @@ public class SyncService
             SignedOut?.Invoke();
             return new SyncResult();
         }
+        catch (ApiException ex) when (ex.IsOffline)
+        {
+            // Offline: the cache keeps what it had.
+            result = new SyncResult();
+        }
         catch
         {
-            // Offline, or the server failed: the cache keeps what it had.
-            result = new SyncResult();
+            // The server answered but a step failed: what synced so far stays, the next sync retries.
         }
         SyncCompleted?.Invoke(result);
         return result;

@@ -64,6 +64,24 @@ public class SyncTests : IAsyncLifetime
     }
 
     [Fact]
+    public async Task SyncBesideTheMailboxRefresh_StaysOnline_AndCachesEachMessageOnce()
+    {
+        // The main window reconciles mailbox 1 as the sync gets to it (saving its signatures comes just before).
+        for (var round = 0; round < 3; round++)
+        {
+            await _cache.ClearAllAsync();
+            var changes = await _api.GetChangesAsync(1, "");
+            var sync = _sync.SyncAsync();
+            while ((await _cache.GetSignaturesAsync(1)).Count == 0 && !sync.IsCompleted) { }
+            await _cache.ReconcileMessagesAsync(1, changes!.Messages, true);
+
+            Assert.True((await sync).Online);
+            // The sync went on to mailbox 2 (105), and each message is cached once.
+            Assert.Equal([100, 101, 102, 103, 104, 105], (await _cache.GetAllAsync()).Select(m => m.Id).Order());
+        }
+    }
+
+    [Fact]
     public async Task Outbox_NextSyncSendsAndDeliversTheQueue_KeepsWhatTheServerRefuses()
     {
         var staged = Path.Combine(AppPaths.AttachmentsDir, "outbox", "1", "agenda.txt");
