@@ -28,8 +28,12 @@ public class TokenStore
     public void Save(StoredCredentials credentials) =>
         File.WriteAllText(AppPaths.SessionFile, JsonSerializer.Serialize(credentials));
 
+    /// <summary>Drops the token; the server and email stay for the next login.</summary>
     public void Clear()
     {
-        try { File.Delete(AppPaths.SessionFile); } catch { /* nothing stored */ }
+        var stored = Load();
+        if (stored is null) return;
+        stored.Token = "";
+        try { Save(stored); } catch { /* the session stays as it was */ }
     }
 }

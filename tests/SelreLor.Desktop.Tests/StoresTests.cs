@@ -27,7 +27,7 @@ public class StoresTests : IDisposable
     }
 
     [Fact]
-    public void Session_SurvivesARestart_ClearsOnSignOut_AndACorruptFileIsNoSession()
+    public void Session_SurvivesARestart_SignOutKeepsServerAndEmail_AndACorruptFileIsNoSession()
     {
         Assert.Null(new TokenStore().Load());
         new TokenStore().Save(new StoredCredentials { ServerUrl = "https://mail.example.test", Email = "a@example.test", Token = "t1" });
@@ -36,7 +36,8 @@ public class StoresTests : IDisposable
         Assert.Equal(("https://mail.example.test", "a@example.test", "t1"), (loaded!.ServerUrl, loaded.Email, loaded.Token));
 
         new TokenStore().Clear();
-        Assert.Null(new TokenStore().Load());
+        var cleared = new TokenStore().Load();
+        Assert.Equal(("https://mail.example.test", "a@example.test", ""), (cleared!.ServerUrl, cleared.Email, cleared.Token));
 
         File.WriteAllText(AppPaths.SessionFile, "garbage");
         Assert.Null(new TokenStore().Load());
