@@ -56,6 +56,11 @@ public class UpdateService
     public async Task<string?> DownloadAsync(UpdateManifest manifest, IProgress<double>? progress = null)
     {
         if (string.IsNullOrWhiteSpace(manifest.Url)) return null;
+        // The installer comes only over https, or from the server the app itself talks to.
+        if (!Uri.TryCreate(manifest.Url, UriKind.Absolute, out var url)) return null;
+        if (url.Scheme != Uri.UriSchemeHttps && !(Uri.TryCreate(_api.BaseUrl, UriKind.Absolute, out var server) &&
+            Uri.Compare(url, server, UriComponents.SchemeAndServer, UriFormat.Unescaped, StringComparison.OrdinalIgnoreCase) == 0))
+            return null;
         try
         {
             var dest = Path.Combine(Path.GetTempPath(), "SelreLorMailSetup-" + manifest.Version + ".exe");

@@ -124,7 +124,7 @@ public class ApiClientTests
     }
 
     [Fact]
-    public async Task UpdateDownload_ReportsProgressUpToTheWholeFile()
+    public async Task UpdateDownload_ReportsProgressUpToTheWholeFile_AndTakesNoPlainHttpInstallerFromAnotherServer()
     {
         await using var server = await StubHost.StartAsync();
         var api = new ApiClient();
@@ -142,6 +142,10 @@ public class ApiClientTests
             Assert.Equal(reports.Order(), reports);
         }
         finally { File.Delete(path!); }
+
+        // An installer on another server, over plain http, is not fetched.
+        await using var other = await StubHost.StartAsync();
+        Assert.Null(await updates.DownloadAsync(new UpdateManifest { Version = "99.0.0", Url = other.BaseUrl + "/api/v1/app/installer" }));
     }
 
     /// <summary>Records each report as it is made (Progress&lt;T&gt; would post them later).</summary>
