@@ -95,7 +95,7 @@ public class ApiClientTests
     }
 
     [Fact]
-    public void TolerantEnumConverter_ReadsStringsAndNumbers_AndFallsBackOnUnknownValues()
+    public void TolerantEnumConverter_ReadsStringsAndNumbers_NullableOnesToo_AndFallsBackOnUnknownValues()
     {
         var options = new JsonSerializerOptions(JsonSerializerDefaults.Web) { Converters = { new TolerantEnumConverter() } };
         EntryType Read(string value) => JsonSerializer.Deserialize<FilterEntryDto>($$"""{"entryType":{{value}}}""", options)!.EntryType;
@@ -104,6 +104,8 @@ public class ApiClientTests
         Assert.Equal(EntryType.Domain, Read("1"));
         Assert.Equal(EntryType.Email, Read("\"Wildcard\""));
         Assert.Equal(EntryType.Email, Read("7"));
+        Assert.Equal(EntryType.Domain, JsonSerializer.Deserialize<EntryType?>("\"domain\"", options));
+        Assert.Null(JsonSerializer.Deserialize<EntryType?>("null", options));
     }
 
     [Fact]
