@@ -68,8 +68,12 @@ public class ApiClient
         {
             using var resp = await _http.PostAsJsonAsync(Url(path), body, Json);
             // The body is read even on failure, so an error message sent by the server wins. A
-            // JSON null body becomes an empty response.
-            var body2 = await resp.Content.ReadFromJsonAsync<AuthResponse>(Json) ?? new AuthResponse();
+            // JSON null body, or a failed status's body that isn't JSON (a proxy's error page),
+            // becomes an empty response.
+            AuthResponse? body2 = null;
+            try { body2 = await resp.Content.ReadFromJsonAsync<AuthResponse>(Json); }
+            catch (JsonException) when (!resp.IsSuccessStatusCode) { }
+            body2 ??= new AuthResponse();
             // Fills Error only when the server gave none, so a failed status never comes back with
             // Error unset.
             if (!resp.IsSuccessStatusCode && string.IsNullOrEmpty(body2.Error))

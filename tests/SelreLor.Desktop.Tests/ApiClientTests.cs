@@ -1,4 +1,3 @@
-using System.Net;
 using System.Text.Json;
 using SelreLor.Desktop.Models;
 using SelreLor.Desktop.Services;
@@ -8,7 +7,7 @@ namespace SelreLor.Desktop.Tests;
 public class ApiClientTests
 {
     [Fact]
-    public async Task SignIn_RightPasswordGivesAToken_WrongOneAnError_AndAForcedChangeEndsWithAToken()
+    public async Task SignIn_RightPasswordGivesAToken_WrongOneAnError_AProxyPageAnError_AndAForcedChangeEndsWithAToken()
     {
         await using var server = await StubHost.StartAsync();
         var api = new ApiClient();
@@ -27,6 +26,11 @@ public class ApiClientTests
         Assert.Null(mustChange.Token);
         var changed = await api.ChangePasswordAsync("sam@example.test", "sam-temp-1", "a-new-password", "pc");
         Assert.False(string.IsNullOrEmpty(changed.Token));
+
+        // A proxy's error page in place of the server's answer.
+        var proxied = new ApiClient();
+        proxied.Configure(StubHost.AnswersOnce(502, "<html><body>Bad gateway</body></html>"), null);
+        Assert.Equal("Sign-in failed (502).", (await proxied.LoginAsync(StubHost.Email, StubHost.Password, "pc")).Error);
     }
 
     [Fact]
@@ -58,18 +62,8 @@ public class ApiClientTests
         Assert.Contains("permission", forbidden.Message);
 
         // A server that fails outright.
-        var failing = StubHost.NothingListening();
-        using var listener = new HttpListener();
-        listener.Prefixes.Add(failing + "/");
-        listener.Start();
-        _ = Task.Run(async () =>
-        {
-            var context = await listener.GetContextAsync();
-            context.Response.StatusCode = 503;
-            context.Response.Close();
-        });
         var broken = new ApiClient();
-        broken.Configure(failing, "token");
+        broken.Configure(StubHost.AnswersOnce(503), "token");
         var serverError = await Assert.ThrowsAsync<ApiException>(broken.GetMailboxesAsync);
         Assert.Equal("Server error (503).", serverError.Message);
         Assert.False(serverError.IsAuthError || serverError.IsOffline);

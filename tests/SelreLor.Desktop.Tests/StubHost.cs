@@ -49,6 +49,25 @@ public sealed class StubHost : IAsyncDisposable
         return $"http://127.0.0.1:{port}";
     }
 
+    /// <summary>A loopback address that answers one request with this status and an HTML body.</summary>
+    public static string AnswersOnce(int status, string html = "")
+    {
+        var url = NothingListening();
+        var listener = new HttpListener();
+        listener.Prefixes.Add(url + "/");
+        listener.Start();
+        _ = Task.Run(async () =>
+        {
+            var context = await listener.GetContextAsync();
+            context.Response.StatusCode = status;
+            context.Response.ContentType = "text/html";
+            await context.Response.OutputStream.WriteAsync(System.Text.Encoding.UTF8.GetBytes(html));
+            context.Response.Close();
+            listener.Stop();
+        });
+        return url;
+    }
+
     public async ValueTask DisposeAsync()
     {
         await _app.StopAsync();
