@@ -41,7 +41,8 @@ public static class AccountRegistry
 {
     private static readonly object Gate = new();
 
-    public static List<KnownAccount> Load()
+    /// <summary>With forSave, a file that exists but can't be read throws instead, so nothing is saved over it.</summary>
+    public static List<KnownAccount> Load(bool forSave = false)
     {
         try
         {
@@ -52,9 +53,9 @@ public static class AccountRegistry
                 .Where(a => !string.IsNullOrWhiteSpace(a.Email))
                 .ToList();
         }
-        catch
+        catch (Exception ex) when (!forSave || ex is not IOException and not UnauthorizedAccessException)
         {
-            // Any read or parse error is treated as no saved accounts.
+            // A parse error, or any read error outside a save, is treated as no saved accounts.
             return new List<KnownAccount>();
         }
     }
@@ -69,7 +70,7 @@ public static class AccountRegistry
             // Serializes the load-modify-save sequence within this process.
             lock (Gate)
             {
-                var list = Load();
+                var list = Load(forSave: true);
                 var key = (profile ?? "").ToLowerInvariant();
                 // Keeps at most one entry per profile key, so a repeat sign-in replaces it.
                 list.RemoveAll(a => a.Key == key);
@@ -92,7 +93,7 @@ public static class AccountRegistry
         {
             lock (Gate)
             {
-                var list = Load();
+                var list = Load(forSave: true);
                 var key = (profile ?? "").ToLowerInvariant();
                 list.RemoveAll(a => a.Key == key);
                 Save(list);
