@@ -54,7 +54,7 @@ public class MailboxCardDto
     public int TasksDueToday { get; set; }
     public int TasksOverdue { get; set; }
     public string Name => string.IsNullOrWhiteSpace(DisplayName) ? Address : DisplayName!;
-    public bool NeedsAttention => TasksDueToday > 0;
+    public bool NeedsAttention => TasksDueToday > 0 || TasksOverdue > 0;
 }
 
 public class FollowUpDto
