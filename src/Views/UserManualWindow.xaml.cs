@@ -35,13 +35,16 @@ public partial class UserManualWindow : Window
             Web.CoreWebView2.Settings.IsStatusBarEnabled = false;
             Web.CoreWebView2.NewWindowRequested += (_, args) =>
             {
-                // Marking the request handled stops WebView2 opening its own window; the link goes
-                // to the default browser, and launch failures are ignored.
+                // Marking the request handled stops WebView2 opening its own window; an http or https
+                // link goes to the default browser, any other target is dropped, and launch failures
+                // are ignored.
                 args.Handled = true;
                 try
                 {
-                    System.Diagnostics.Process.Start(
-                        new System.Diagnostics.ProcessStartInfo(args.Uri) { UseShellExecute = true });
+                    if (Uri.TryCreate(args.Uri, UriKind.Absolute, out var target) &&
+                        (target.Scheme == Uri.UriSchemeHttp || target.Scheme == Uri.UriSchemeHttps))
+                        System.Diagnostics.Process.Start(
+                            new System.Diagnostics.ProcessStartInfo(target.AbsoluteUri) { UseShellExecute = true });
                 }
                 catch { }
             };
