@@ -21,6 +21,7 @@ public partial class ComposeWindow : Window
     private readonly ComposeViewModel _vm;
     private readonly System.Windows.Threading.DispatcherTimer _autosave;
     private bool _sent;
+    private bool _draftSavedOnClose;
     private CancellationTokenSource _undoCts;
     private readonly CacheStore _contacts = App.Services.GetRequiredService<CacheStore>();
     private readonly ApiClient _api = App.Services.GetRequiredService<ApiClient>();
@@ -60,13 +61,17 @@ public partial class ComposeWindow : Window
         _autosave.Tick += async (_, _) => await _vm.SaveDraftAsync(await Editor.GetHtmlAsync());
         _autosave.Start();
 
-        Closing += async (_, _) =>
+        Closing += async (_, e) =>
         {
             _autosave.Stop();
-            // A draft is saved on close only when the message was not sent.
-            if (!_sent)
+            // A draft is saved on close only when the message was not sent. The first close is held
+            // back until the editor is read and the draft saved, then the window closes again.
+            if (!_sent && !_draftSavedOnClose)
             {
+                e.Cancel = true;
                 await _vm.SaveDraftAsync(await Editor.GetHtmlAsync());
+                _draftSavedOnClose = true;
+                Close();
             }
         };
     }
