@@ -325,8 +325,12 @@ public partial class App : Application
     /// cache too.</summary>
     public async void SignOutAndForget()
     {
-        // Server logout failures are ignored so the local sign-out always proceeds; the cache is
-        // cleared before the windows close.
+        // Realtime and sync stop first, and a sync pass already running is waited out, so nothing
+        // writes the old account's mail back after the cache is cleared. Server logout failures
+        // are ignored so the local sign-out always proceeds; the cache is cleared before the
+        // windows close.
+        await Services.GetRequiredService<RealtimeService>().StopAsync();
+        await Services.GetRequiredService<SyncService>().Stop();
         try { await Services.GetRequiredService<ApiClient>().LogoutAsync(); } catch { }
         await Services.GetRequiredService<CacheStore>().ClearAllAsync();
         SignOutToLogin();

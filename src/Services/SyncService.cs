@@ -55,10 +55,12 @@ public class SyncService
         });
     }
 
-    public void Stop()
+    /// <summary>Ends the timed syncs; the task returned ends once a pass already running has.</summary>
+    public Task Stop()
     {
         _timer?.Cancel();
         _timer = null;
+        lock (_gate) return _running ?? Task.CompletedTask;
     }
 
     /// <summary>One sync at a time: a call while one runs gets that run's result.</summary>
