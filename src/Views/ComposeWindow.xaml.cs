@@ -218,6 +218,8 @@ public partial class ComposeWindow : Window
             }
         }
         catch { }
+        // A later keystroke runs its own search, so the results for an older token or field are dropped.
+        if (box != _activeBox || CurrentToken(box.Text, box.CaretIndex) != token) return;
 
         if (matches.Count == 0)
         {
