@@ -318,7 +318,7 @@ public partial class MainViewModel : ObservableObject
         var imgSrc = showImages ? "img-src * data:;" : "img-src data:;";
         // The theme block sits inside the same head, and 'unsafe-inline' in style-src is what lets
         // it and the remaining inline style attributes apply.
-        return $"<!doctype html><html><head><meta charset='utf-8'>\r\n<meta http-equiv='Content-Security-Policy' content=\"default-src 'none'; script-src 'none'; style-src 'unsafe-inline'; {imgSrc}\">\r\n{CurrentStyleBlock()}\r\n</head><body>{body}</body></html>";
+        return $"<!doctype html><html><head><meta charset='utf-8'>\r\n<meta http-equiv='Content-Security-Policy' content=\"default-src 'none'; script-src 'none'; style-src 'unsafe-inline'; {imgSrc} form-action 'none';\">\r\n{CurrentStyleBlock()}\r\n</head><body>{body}</body></html>";
     }
 
     /// <summary>Renders a document whose CSP blocks scripts and remote content.</summary>
