@@ -404,12 +404,13 @@ namespace SelreLor.Desktop.ViewModels
             if (Attachments.Count > 0)
             {
                 // Each queued send gets its own folder named by a fresh GUID, so files with the
-                // same name from different queued sends never meet.
+                // same name from different queued sends never meet. Within a send each copy is
+                // numbered, so two files of the same name from different folders both stay.
                 var dir = Path.Combine(AppPaths.AttachmentsDir, "outbox", Guid.NewGuid().ToString("N"));
                 Directory.CreateDirectory(dir);
                 foreach (var a in Attachments.Where(a => File.Exists(a.Path)))
                 {
-                    var dest = Path.Combine(dir, a.FileName);
+                    var dest = Path.Combine(dir, staged.Count + "_" + a.FileName);
                     // The copy keeps the attachment even if its source path goes away before the
                     // outbox drains.
                     File.Copy(a.Path, dest, overwrite: true);
