@@ -406,8 +406,8 @@ public partial class MainViewModel : ObservableObject
             if (draft is null) return;
             var win = new ComposeWindow(new ComposeViewModel(CurrentMailbox.Id, DraftType.New, null, draft));
             // The drafts list is reloaded when the compose window closes, so saved or sent changes
-            // show up.
-            win.Closed += async (_, _) => await LoadDraftsAsync();
+            // show up, unless another view is showing by then.
+            win.Closed += async (_, _) => { if (CurrentView == "drafts") await LoadDraftsAsync(); };
             win.Show();
         }
         catch { }
