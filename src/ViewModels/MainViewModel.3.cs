@@ -15,6 +15,9 @@ public partial class MainViewModel : ObservableObject
     {
         // Read before any await: only a rebuild's own selection sets it.
         bool reselected = _reselecting;
+        // Each call takes a number; one overtaken by a newer selection stops after its next await,
+        // before it writes to the pane.
+        int load = ++_detailLoad;
         HasSelection = row is not null;
         DetailAttachments.Clear();
         // Reset the sender-extras state — the new selection's own state is
@@ -46,6 +49,7 @@ public partial class MainViewModel : ObservableObject
                         // Re-read after saving so the rendered body comes from the row just
                         // written.
                         cached = await _cache.GetSentMessageAsync(row.Id);
+                        if (load != _detailLoad) return;
                         // Attachments are listed only when the body is fetched from the server in
                         // this call.
                         foreach (var att in full.Attachments) DetailAttachments.Add(att);
@@ -53,6 +57,7 @@ public partial class MainViewModel : ObservableObject
                 }
                 catch { /* keep whatever is cached */ }
             }
+            if (load != _detailLoad) return;
             // A sent message missing from the cache renders nothing.
             if (cached is null) return;
 
@@ -85,6 +90,7 @@ public partial class MainViewModel : ObservableObject
             try { full = await _api.GetMessageAsync(row.Id); }
             catch (ApiException ex) when (ex.IsAuthError) { App.Current.SignOutToLogin(); return; }
             catch { }
+            if (load != _detailLoad) return;
             // Nothing is rendered when the call fails or returns nothing.
             if (full is null) return;
             // Set only after a successful fetch. UnsubscribeAsync sends this id to the server.
@@ -105,6 +111,7 @@ public partial class MainViewModel : ObservableObject
                     try
                     {
                         var bytes = await _api.DownloadAttachmentAsync(att.Id);
+                        if (load != _detailLoad) return;
                         // Content-ID headers carry angle brackets, but cid: references in the HTML
                         // use the bare id. For example, "<img1@host>" is stored under "img1@host".
                         string cid = att.ContentId.Trim('<', '>');
@@ -139,6 +146,7 @@ public partial class MainViewModel : ObservableObject
             RenderHtml?.Invoke(BuildReceivedDoc(full.HtmlBody, full.TextBody, row.Id));
             // Opening a message marks it read. For a temp row this also reloads the temp list.
             if (!full.IsRead && !reselected) await ToggleReadAsync(row.Id, true);
+            if (load != _detailLoad) return;
             // Runs after rendering, so the body doesn't wait on the contact and unsubscribe calls.
             await RefreshSenderExtrasAsync(row.Id, full.FromAddress, full.FromName);
             return;
@@ -149,7 +157,7 @@ public partial class MainViewModel : ObservableObject
 
         // A received message missing from the cache renders nothing.
         var m = await _cache.GetMessageAsync(row.Id);
-        if (m is null) return;
+        if (load != _detailLoad || m is null) return;
         _currentDetailId = row.Id;
         _inlineImages.Clear();
 
@@ -164,6 +172,7 @@ public partial class MainViewModel : ObservableObject
             try
             {
                 var full = await _api.GetMessageAsync(row.Id);
+                if (load != _detailLoad) return;
                 if (full is not null)
                 {
                     html = full.HtmlBody;
@@ -177,6 +186,7 @@ public partial class MainViewModel : ObservableObject
                     // Cache the body only if it wasn't fetched before.
                     if (!m.BodyFetched)
                         await _cache.SaveMessageBodyAsync(row.Id, full.HtmlBody, full.TextBody, full.CcAddresses, full.SpoofReasons);
+                    if (load != _detailLoad) return;
                     foreach (var att in full.Attachments)
                     {
                         if (att.IsInline && !string.IsNullOrEmpty(att.ContentId))
@@ -184,6 +194,7 @@ public partial class MainViewModel : ObservableObject
                             try
                             {
                                 var bytes = await _api.DownloadAttachmentAsync(att.Id);
+                                if (load != _detailLoad) return;
                                 string cid = att.ContentId.Trim('<', '>');
                                 _inlineImages[cid] = $"data:{(att.ContentType ?? "image/png")};base64,{Convert.ToBase64String(bytes)}";
                             }
@@ -197,6 +208,7 @@ public partial class MainViewModel : ObservableObject
                 }
             }
             catch { /* offline / API error — render whatever's cached */ }
+            if (load != _detailLoad) return;
         }
 
         DetailSubject = row.Subject;
@@ -216,6 +228,7 @@ public partial class MainViewModel : ObservableObject
         HasBlockedImages = HasRemoteImages(html) && !_showImagesFor.Contains(row.Id);
         RenderHtml?.Invoke(BuildReceivedDoc(html, text, row.Id));
         if (!m.IsRead && !reselected) await ToggleReadAsync(row.Id, true);
+        if (load != _detailLoad) return;
         await RefreshSenderExtrasAsync(row.Id, m.FromAddress, m.FromName);
     }
 
@@ -224,6 +237,8 @@ public partial class MainViewModel : ObservableObject
     /// </summary>
     private async Task RefreshSenderExtrasAsync(int messageId, string? fromAddress, string? fromName)
     {
+        // Called by the newest load, which is overtaken if this number changes during an await.
+        int load = _detailLoad;
         SelectionSenderAddress = fromAddress;
         SelectionSenderName = fromName;
         // Offline or without a sender, the contact and unsubscribe state stays at the false/null
@@ -232,6 +247,7 @@ public partial class MainViewModel : ObservableObject
         try
         {
             var matches = await _api.SearchContactsAsync(fromAddress);
+            if (load != _detailLoad) return;
             // Results are narrowed to an exact address, compared case-insensitively.
             SelectionSenderIsContact = matches is not null && matches.Any(c =>
                 string.Equals(c.Email, fromAddress, StringComparison.OrdinalIgnoreCase));
@@ -242,6 +258,7 @@ public partial class MainViewModel : ObservableObject
         try
         {
             var info = await _api.GetUnsubscribeInfoAsync(messageId);
+            if (load != _detailLoad) return;
             // A null response leaves the unsubscribe option off.
             if (info is not null)
             {

@@ -127,6 +127,7 @@ public partial class MainViewModel : ObservableObject
     [ObservableProperty] private bool selectionIsSpoofSuspected;
     [ObservableProperty] private bool hasBlockedImages;
     private int _currentDetailId;   // Id of the message whose detail is showing
+    private int _detailLoad;        // Number of the newest LoadDetailAsync call
 
     [ObservableProperty] private bool selectionSenderIsContact;
     [ObservableProperty] private string? selectionSenderAddress;
