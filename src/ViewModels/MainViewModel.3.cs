@@ -91,8 +91,8 @@ public partial class MainViewModel : ObservableObject
             catch (ApiException ex) when (ex.IsAuthError) { App.Current.SignOutToLogin(); return; }
             catch { }
             if (load != _detailLoad) return;
-            // Nothing is rendered when the call fails or returns nothing.
-            if (full is null) return;
+            // When the call fails or returns nothing, the pane is emptied as for no selection.
+            if (full is null) { HasSelection = false; RenderHtml?.Invoke(EmptyDoc()); return; }
             // Set only after a successful fetch. UnsubscribeAsync sends this id to the server.
             _currentDetailId = row.Id;
             ApplyDue(full.DueDate, full.DueCompletedUtc.HasValue);
