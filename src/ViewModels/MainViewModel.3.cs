@@ -160,6 +160,10 @@ public partial class MainViewModel : ObservableObject
         if (load != _detailLoad || m is null) return;
         _currentDetailId = row.Id;
         _inlineImages.Clear();
+        // Cleared until the fetch below sets them, so offline the previous message's due state
+        // doesn't stay.
+        ApplyDue(null, false);
+        SelectionDueNote = "";
 
         // If we're online, always try a fresh fetch, not just when the local
         // cache has nothing, so the spoof flags and due state stay current.
