@@ -38,7 +38,9 @@ public partial class MainViewModel : ObservableObject
         if (row.IsOutgoing)
         {
             var cached = await _cache.GetSentMessageAsync(row.Id);
-            if (cached is not null && !cached.BodyFetched)
+            // Attachments aren't cached, so a sent message that has some is fetched each time to
+            // list them.
+            if (cached is not null && (!cached.BodyFetched || cached.HasAttachments))
             {
                 try
                 {
@@ -50,8 +52,6 @@ public partial class MainViewModel : ObservableObject
                         // written.
                         cached = await _cache.GetSentMessageAsync(row.Id);
                         if (load != _detailLoad) return;
-                        // Attachments are listed only when the body is fetched from the server in
-                        // this call.
                         foreach (var att in full.Attachments) DetailAttachments.Add(att);
                     }
                 }
