@@ -223,7 +223,7 @@ public partial class MainViewModel : ObservableObject
                 var data = SelectionIsOutgoing
                     ? await _api.DownloadSentAttachmentAsync(a.Id)
                     : await _api.DownloadAttachmentAsync(a.Id);
-                await File.WriteAllBytesAsync(Path.Combine(dlg.FolderName, SafeName(a.FileName)), data);
+                await File.WriteAllBytesAsync(Path.Combine(dlg.FolderName, SafeName(a.FileName ?? "")), data);
                 ok++;
             }
             catch { }
