@@ -214,6 +214,8 @@ public partial class MainViewModel : ObservableObject
         var dlg = new Microsoft.Win32.OpenFolderDialog { Title = "Save all attachments to…" };
         if (dlg.ShowDialog() != true) return;
         int ok = 0;
+        // A name already saved in this run takes the attachment id in front, as Open does.
+        var used = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
         // The list is copied first, because a change to the collection while a download is awaited
         // would otherwise break the loop.
         foreach (var a in DetailAttachments.ToList())
@@ -223,7 +225,9 @@ public partial class MainViewModel : ObservableObject
                 var data = SelectionIsOutgoing
                     ? await _api.DownloadSentAttachmentAsync(a.Id)
                     : await _api.DownloadAttachmentAsync(a.Id);
-                await File.WriteAllBytesAsync(Path.Combine(dlg.FolderName, SafeName(a.FileName ?? "")), data);
+                var name = SafeName(a.FileName ?? "");
+                if (!used.Add(name)) name = $"{a.Id}_{name}";
+                await File.WriteAllBytesAsync(Path.Combine(dlg.FolderName, name), data);
                 ok++;
             }
             catch { }
