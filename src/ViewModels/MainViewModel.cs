@@ -303,9 +303,14 @@ public partial class MainViewModel : ObservableObject
     {
         // With no mailbox only the message list is cleared. Folders keep their previous rows.
         if (CurrentMailbox == null) { Messages.Clear(); return; }
-        _mailboxMessages = await _cache.GetMessagesAsync(CurrentMailbox.Id);
-        _mailboxSent = await _cache.GetSentAsync(CurrentMailbox.Id);
-        var folders = await _cache.GetFoldersAsync(CurrentMailbox.Id);
+        // All three reads use one mailbox; if the mailbox changes meanwhile, its own reload shows it.
+        var box = CurrentMailbox;
+        var messages = await _cache.GetMessagesAsync(box.Id);
+        var sent = await _cache.GetSentAsync(box.Id);
+        var folders = await _cache.GetFoldersAsync(box.Id);
+        if (box.Id != CurrentMailbox?.Id) return;
+        _mailboxMessages = messages;
+        _mailboxSent = sent;
         Folders.Clear();
         foreach (var f in FlattenFolderTree(folders)) Folders.Add(f);
         // The list and counts are rebuilt only after both cached lists and the folders are
