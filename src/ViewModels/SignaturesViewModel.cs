@@ -60,8 +60,13 @@ public partial class SignaturesViewModel : ObservableObject
         // signatures from the previous one.
         Signatures.Clear();
         if (SelectedMailbox == null) return;
-        try { foreach (var s in await _api.GetSignaturesAsync(SelectedMailbox.Id) ?? new List<SignatureDto>()) Signatures.Add(s); }
+        // A switch to another mailbox during the request leaves the list to that mailbox's load.
+        var box = SelectedMailbox;
+        var list = new List<SignatureDto>();
+        try { list = await _api.GetSignaturesAsync(box.Id) ?? list; }
         catch { /* shown as empty */ }
+        if (box != SelectedMailbox) return;
+        foreach (var s in list) Signatures.Add(s);
         // land on a signature, not a half-built new one — the editor would otherwise sit on the
         // placeholder "New signature" and an accidental Save would quietly rename something
         SelectedSignature = Signatures.FirstOrDefault();
