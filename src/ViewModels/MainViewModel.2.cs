@@ -394,6 +394,10 @@ public partial class MainViewModel : ObservableObject
                     IsRead = true,
                 });
         }
+        catch (ApiException ex) when (ex.IsAuthError)
+        {
+            App.Current.SignOutToLogin();
+        }
         catch { }
     }
 
