@@ -328,6 +328,8 @@ public partial class MainViewModel : ObservableObject
         foreach (var mb in Mailboxes)
             all.AddRange((await _cache.GetMessagesAsync(mb.Id))
                 .Where(m => !m.IsDeleted && !m.IsSpam && !m.FolderId.HasValue));
+        // Another view chosen while the mailboxes were read keeps its own rows.
+        if (CurrentView != "unified") return;
         ReplaceRows(ApplyFilters(all.OrderByDescending(m => m.DownloadedUtc).Select(MessageRow.From)));
     }
 
