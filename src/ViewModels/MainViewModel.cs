@@ -259,7 +259,9 @@ public partial class MainViewModel : ObservableObject
         InitAsync();
     }
 
-    private async Task InitAsync()
+    /// <summary>async void, as the constructor can't await it: a failure goes to the app's
+    /// dispatcher handler, which logs and shows it.</summary>
+    private async void InitAsync()
     {
         // Mailboxes load before the current view is rebuilt from the cache. The dashboard check
         // runs last because it needs the server, and a failure there leaves the inbox in place.
