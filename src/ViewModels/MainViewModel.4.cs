@@ -23,7 +23,10 @@ public partial class MainViewModel : ObservableObject
         // search.
         try
         {
-            var results = await _api.SearchAsync(CurrentMailbox.Id, SearchText.Trim());
+            var term = SearchText.Trim();
+            var results = await _api.SearchAsync(CurrentMailbox.Id, term);
+            // A search for an older term, answered late, leaves the newer one's rows alone.
+            if ((SearchText ?? "").Trim() != term) return;
             // A null result counts as no matches, which leaves the list empty.
             ReplaceRows((results ?? new()).Select(MessageRow.From));
         }
