@@ -174,11 +174,11 @@ public partial class MainWindow : Window
     }
 
     // ----- bulk selection + client-side drag -----
-    private List<int> SelectedIds() => MessageList.SelectedItems.OfType<MessageRow>().Where(r => !r.IsOutgoing).Select(r => r.Id).ToList();
+    private List<int> SelectedIds() => MessageList.SelectedItems.OfType<MessageRow>().Where(r => !r.IsOutgoing && !r.IsDraft).Select(r => r.Id).ToList();
 
     /// <summary>
-    /// All bulk actions pass only incoming ids, so outgoing rows in the selection are ignored and
-    /// the list may be empty.
+    /// All bulk actions pass only incoming ids, so outgoing and draft rows in the selection are
+    /// ignored and the list may be empty.
     /// </summary>
     private async void Ctx_MarkRead(object s, RoutedEventArgs e) => await _vm.BulkAsync(SelectedIds(), "read");
     private async void Ctx_MarkUnread(object s, RoutedEventArgs e) => await _vm.BulkAsync(SelectedIds(), "unread");
