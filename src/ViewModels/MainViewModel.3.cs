@@ -397,8 +397,8 @@ public partial class MainViewModel : ObservableObject
         // message actually went to (row.MailboxId), not CurrentMailbox.Id — on
         // the shared account view, "Inbox" mixes mail from every address and
         // there's no single "current" one that's always right for an
-        // individual reply.
-        int mailboxId = row.IsTemp ? row.MailboxId : (CurrentMailbox?.Id ?? row.MailboxId);
+        // individual reply. All inboxes mixes mailboxes the same way.
+        int mailboxId = row.IsTemp || CurrentView == "unified" ? row.MailboxId : (CurrentMailbox?.Id ?? row.MailboxId);
         var vm = new ComposeViewModel(mailboxId, mode, row.Id);
         new SelreLor.Desktop.Views.ComposeWindow(vm).Show();
         return Task.CompletedTask;
