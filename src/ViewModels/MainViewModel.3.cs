@@ -37,7 +37,13 @@ public partial class MainViewModel : ObservableObject
 
         if (row.IsOutgoing)
         {
-            var cached = await _cache.GetSentMessageAsync(row.Id);
+            // An outbox row's id is its queue id, which may match an unrelated sent message, so a
+            // queued mail is shown from the outbox.
+            var cached = CurrentView != "outbox"
+                ? await _cache.GetSentMessageAsync(row.Id)
+                : (await _cache.GetOutboxAsync()).Where(o => o.LocalId == row.Id)
+                    .Select(o => new CachedSent { ToAddresses = o.To, SentUtc = o.CreatedUtc, HtmlBody = o.Body, BodyFetched = true })
+                    .FirstOrDefault();
             // Attachments aren't cached, so a sent message that has some is fetched each time to
             // list them.
             if (cached is not null && (!cached.BodyFetched || cached.HasAttachments))
