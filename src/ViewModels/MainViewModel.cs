@@ -160,11 +160,11 @@ public partial class MainViewModel : ObservableObject
 
     private async Task SetDueAsync(int id, DateOnly? due)
     {
-        // Auth failures send the user back to login. Any other failure returns before local state
-        // changes, so the screen keeps showing what the server last accepted.
+        // Auth failures send the user back to login. Any other failure returns before the label
+        // and open state change, and the status line says the date wasn't saved.
         try { await _api.SetDueAsync(id, due); }
         catch (ApiException ex) when (ex.IsAuthError) { App.Current.SignOutToLogin(); return; }
-        catch { return; }
+        catch { StatusText = "Couldn't save the follow-up date."; return; }
         // Setting a date always reopens the reminder, because ApplyDue is called with completed
         // false. A null date clears the label.
         ApplyDue(due, false);
