@@ -155,8 +155,9 @@ public partial class MainViewModel : ObservableObject
             // Every sync ends here, timed, realtime and Sync now alike, so new mail is announced once.
             if (result.Online && result.NewMessages.Count > 0)
             {
-                // Spam counts toward alerts only when NotifyForSpam is on.
-                var newOnes = result.NewMessages.Where(n => _settings.Current.NotifyForSpam || !n.Item2.IsSpam).ToList();
+                // Spam counts toward alerts only when NotifyForSpam is on; mail the server filed as
+                // deleted (from a blocked sender) never does.
+                var newOnes = result.NewMessages.Where(n => !n.Item2.IsDeleted && (_settings.Current.NotifyForSpam || !n.Item2.IsSpam)).ToList();
                 if (newOnes.Count > 0)
                 {
                     // Play the new-mail tone.
