@@ -304,6 +304,7 @@ public partial class MainWindow : Window
     {
         // The flag must be set before Close so OnClosing sees it.
         _reallyExit = true;
+        _vm.Detach();
         Close();
     }
 }

@@ -259,6 +259,10 @@ public partial class MainViewModel : ObservableObject
         InitAsync();
     }
 
+    /// <summary>The sync service outlives this window: once it is closed for good, its results
+    /// stop coming here, so a later window's sync isn't announced twice.</summary>
+    public void Detach() => _sync.SyncCompleted -= OnSyncCompleted;
+
     /// <summary>async void, as the constructor can't await it: a failure goes to the app's
     /// dispatcher handler, which logs and shows it.</summary>
     private async void InitAsync()
