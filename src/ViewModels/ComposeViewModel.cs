@@ -26,6 +26,7 @@ namespace SelreLor.Desktop.ViewModels
         private readonly DraftType _mode;
         private readonly int? _originalId;
         private readonly DraftDto? _draft;
+        private bool _bodySeeded;
 
         [ObservableProperty] private string headerText = "New message";
         [ObservableProperty] private string to = "";
@@ -243,6 +244,10 @@ namespace SelreLor.Desktop.ViewModels
 
             SelectedSignature = Signatures.FirstOrDefault(s => s.Id == SelectedMailbox.DefaultSignatureId)
                                ?? Signatures.FirstOrDefault(s => s.IsDefault);
+
+            // The body is seeded once: choosing another From later keeps what was typed.
+            if (_bodySeeded) return;
+            _bodySeeded = true;
 
             // When editing an existing draft, keep the server-saved body instead of
             // regenerating it from the signature/quote logic.
