@@ -354,10 +354,13 @@ public partial class MainViewModel : ObservableObject
     /// renders against either theme.</summary>
     public void RefreshReadingPaneTheme()
     {
-        // With no message selected, the placeholder is shown in the current theme. Otherwise the
-        // message is reloaded so its wrapper matches the theme.
-        if (SelectedRow is null) { RenderHtml?.Invoke(EmptyDoc()); return; }
+        // With no message selected, or a draft (it opens in compose), the placeholder is shown in
+        // the current theme. Otherwise the message is reloaded, as a reselection, so its wrapper
+        // matches the theme and its read state stays as the user left it.
+        if (SelectedRow is null or { IsDraft: true }) { RenderHtml?.Invoke(EmptyDoc()); return; }
+        _reselecting = true;
         LoadDetailAsync(SelectedRow);
+        _reselecting = false;
     }
 
     private static void Dispatcher(Action a) => System.Windows.Application.Current.Dispatcher.Invoke(a);
