@@ -116,7 +116,7 @@ public partial class MainWindow : Window
     }
 
     /// <summary>Open an http(s) link in the default browser; silently ignore anything else.</summary>
-    private static void TryOpen(string uri)
+    internal static void TryOpen(string uri)
     {
         // Same scheme check as NavigationStarting, so popup requests for any other scheme are
         // dropped rather than launched.

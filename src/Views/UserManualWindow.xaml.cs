@@ -35,18 +35,10 @@ public partial class UserManualWindow : Window
             Web.CoreWebView2.Settings.IsStatusBarEnabled = false;
             Web.CoreWebView2.NewWindowRequested += (_, args) =>
             {
-                // Marking the request handled stops WebView2 opening its own window; an http or https
-                // link goes to the default browser, any other target is dropped, and launch failures
-                // are ignored.
+                // Marking the request handled stops WebView2 opening its own window; TryOpen hands an
+                // http or https link to the default browser and drops any other target.
                 args.Handled = true;
-                try
-                {
-                    if (Uri.TryCreate(args.Uri, UriKind.Absolute, out var target) &&
-                        (target.Scheme == Uri.UriSchemeHttp || target.Scheme == Uri.UriSchemeHttps))
-                        System.Diagnostics.Process.Start(
-                            new System.Diagnostics.ProcessStartInfo(target.AbsoluteUri) { UseShellExecute = true });
-                }
-                catch { }
+                MainWindow.TryOpen(args.Uri);
             };
 
             Web.Source = new Uri(baseUrl + "/docs/manual.html");
