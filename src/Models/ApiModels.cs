@@ -353,21 +353,19 @@ public class TolerantEnumConverter : JsonConverterFactory
         var inner = (JsonConverter)Activator.CreateInstance(
             typeof(Inner<>).MakeGenericType(enumType))!;
         return nullable != null
-            ? (JsonConverter)Activator.CreateInstance(typeof(NullableInner<>).MakeGenericType(enumType))!
+            ? (JsonConverter)Activator.CreateInstance(typeof(NullableInner<>).MakeGenericType(enumType), inner)!
             : inner;
     }
 
     /// <summary>A nullable enum: JSON null stays null, any other value is read as Inner reads it.</summary>
-    private sealed class NullableInner<T> : JsonConverter<T?> where T : struct, Enum
+    private sealed class NullableInner<T>(Inner<T> inner) : JsonConverter<T?> where T : struct, Enum
     {
-        private readonly Inner<T> _inner = new();
-
         public override T? Read(ref Utf8JsonReader reader, Type _, JsonSerializerOptions options)
-            => reader.TokenType == JsonTokenType.Null ? null : _inner.Read(ref reader, typeof(T), options);
+            => reader.TokenType == JsonTokenType.Null ? null : inner.Read(ref reader, typeof(T), options);
         public override void Write(Utf8JsonWriter writer, T? value, JsonSerializerOptions options)
         {
             if (value is null) writer.WriteNullValue();
-            else _inner.Write(writer, value.Value, options);
+            else inner.Write(writer, value.Value, options);
         }
     }
 
