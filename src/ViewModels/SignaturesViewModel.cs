@@ -9,7 +9,7 @@ using SelreLor.Desktop.Services;
 
 namespace SelreLor.Desktop.ViewModels;
 
-/// <summary>MAIL-104e: per-mailbox signatures — pick the mailbox, pick/create a signature, edit it
+/// <summary>Per-mailbox signatures — pick the mailbox, pick/create a signature, edit it
 /// in the composer-style rich editor (the view owns that editor and drives Load/Save through here).</summary>
 public partial class SignaturesViewModel : ObservableObject
 {
@@ -29,7 +29,7 @@ public partial class SignaturesViewModel : ObservableObject
     [ObservableProperty] private bool editIsDefault;
     [ObservableProperty] private string? status;
 
-    /// <summary>MAIL-104e: hands the editor a signature's HTML body (the view loads it).</summary>
+    /// <summary>Hands the editor a signature's HTML body (the view loads it).</summary>
     public event Action<string>? LoadEditor;
 
     /// <summary>

@@ -8,7 +8,7 @@ using SelreLor.Desktop.Services;
 
 namespace SelreLor.Desktop.ViewModels;
 
-/// <summary>MAIL-053: the Settings page's temporary-address management. Create/curate the daily
+/// <summary>The Settings page's temporary-address management. Create/curate the daily
 /// candidate (any shape), set its live duration (15-360 min), and watch — or cut short — the
 /// currently active ones. Expired receivers stop accepting mail immediately; they're simply not
 /// here anymore.</summary>
@@ -17,7 +17,7 @@ public partial class TemporaryEmailSettingsViewModel : ObservableObject
     /// <summary>
     /// The default duration is also the minimum.
     /// </summary>
-    public const int MinDurationMinutes = 15;         // MAIL-053 clamp range
+    public const int MinDurationMinutes = 15;         // clamp range
     public const int DefaultDurationMinutes = 15;
     public const int MaxDurationMinutes = 360;
 
@@ -97,7 +97,7 @@ public partial class TemporaryEmailSettingsViewModel : ObservableObject
         catch (ApiException e) { Status = e.Message; }
     }
 
-    /// <summary>MAIL-053 revision: copying is safe input for a shared address, so there's one button
+    /// <summary>Copying is safe input for a shared address, so there's one button
     /// per row — click copies (through the clipboard) and pops an alert confirming.</summary>
     [RelayCommand]
     private void CopyCandidate()
@@ -135,7 +135,7 @@ public partial class TemporaryEmailSettingsViewModel : ObservableObject
     }
 
     /// <summary>Clipboard can be held open briefly by another app — retry a few times, and report
-    /// the failure instead of crashing once out of retries. MAIL-053.</summary>
+    /// the failure instead of crashing once out of retries.</summary>
     private static bool TryCopyToClipboard(string text)
     {
         // Four attempts are made, with a 30 ms sleep after each of the first three failures. That
