@@ -157,7 +157,7 @@ public partial class MainViewModel : ObservableObject
             {
                 // Spam counts toward alerts only when NotifyForSpam is on; mail the server filed as
                 // deleted (from a blocked sender) never does.
-                var newOnes = result.NewMessages.Where(n => !n.Item2.IsDeleted && (_settings.Current.NotifyForSpam || !n.Item2.IsSpam)).ToList();
+                var newOnes = result.NewMessages.Where(n => !n.Message.IsDeleted && (_settings.Current.NotifyForSpam || !n.Message.IsSpam)).ToList();
                 if (newOnes.Count > 0)
                 {
                     // Play the new-mail tone.
@@ -171,8 +171,8 @@ public partial class MainViewModel : ObservableObject
                         {
                             var n = newOnes[0];
                             _tray.Notify("New message",
-                                $"{n.Item2.FromName ?? n.Item2.FromAddress}: {n.Item2.Subject}",
-                                () => OpenMessageAsync(n.Item1, n.Item2.Id));
+                                $"{n.Message.FromName ?? n.Message.FromAddress}: {n.Message.Subject}",
+                                () => OpenMessageAsync(n.MailboxId, n.Message.Id));
                         }
                         else
                         {

@@ -73,7 +73,7 @@ public partial class MainViewModel : ObservableObject
             // The term is read when the timer fires; under three characters after trimming,
             // such as "ab", restores the folder list.
             var term = (SearchText ?? "").Trim();
-            if (term.Length < 3) { _searchShown = false; _ = ReloadCurrentAsync(); return; }
+            if (term.Length < SearchMinimumLength) { _searchShown = false; _ = ReloadCurrentAsync(); return; }
             Search();
         }
 
