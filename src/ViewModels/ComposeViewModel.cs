@@ -260,9 +260,8 @@ namespace SelreLor.Desktop.ViewModels
 
             // Only new mail gets the signature. Replies and forwards start with an empty
             // InitialBodyHtml, and SeedBody is not raised for them.
-            var sigPart = (_mode == DraftType.New ? SelectedSignature?.HtmlBody : "") is { Length: > 0 } sig
+            InitialBodyHtml = (_mode == DraftType.New ? SelectedSignature?.HtmlBody : "") is { Length: > 0 } sig
                 ? "<br><br>" + sig : "";
-            InitialBodyHtml = sigPart;
 
             if (_mode == DraftType.New)
             {

@@ -99,8 +99,7 @@ public partial class MainViewModel : ObservableObject
     [RelayCommand]
     private async Task AiClean()
     {
-        var w = new Views.AiCleanWindow(CurrentMailbox?.Id) { Owner = null };
-        w.ShowDialog();
+        new Views.AiCleanWindow(CurrentMailbox?.Id) { Owner = null }.ShowDialog();
         await SyncNow();
     }
 

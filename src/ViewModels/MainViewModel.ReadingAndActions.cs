@@ -383,8 +383,7 @@ public partial class MainViewModel : ObservableObject
         {
             // A new message needs a mailbox to send from.
             if (CurrentMailbox is null) return Task.CompletedTask;
-            var composeVm = new ComposeViewModel(CurrentMailbox.Id, mode);
-            new SelreLor.Desktop.Views.ComposeWindow(composeVm).Show();
+            new SelreLor.Desktop.Views.ComposeWindow(new ComposeViewModel(CurrentMailbox.Id, mode)).Show();
             return Task.CompletedTask;
         }
 
@@ -405,8 +404,7 @@ public partial class MainViewModel : ObservableObject
         // there's no single "current" one that's always right for an
         // individual reply. All inboxes mixes mailboxes the same way.
         int mailboxId = row.IsTemp || CurrentView == "unified" ? row.MailboxId : (CurrentMailbox?.Id ?? row.MailboxId);
-        var vm = new ComposeViewModel(mailboxId, mode, row.Id);
-        new SelreLor.Desktop.Views.ComposeWindow(vm).Show();
+        new SelreLor.Desktop.Views.ComposeWindow(new ComposeViewModel(mailboxId, mode, row.Id)).Show();
         return Task.CompletedTask;
     }
 

@@ -196,7 +196,7 @@ public partial class MainViewModel : ObservableObject
         catch { return; }
         // Completing keeps the existing date and marks it done, which closes the reminder and sets
         // the label to "Done".
-        ApplyDue(SelectionDueDate.HasValue ? DateOnly.FromDateTime(SelectionDueDate.Value) : (DateOnly?)null, true);
+        ApplyDue(SelectionDueDate.HasValue ? DateOnly.FromDateTime(SelectionDueDate.Value) : null, true);
     }
 
     private void ApplyDue(DateOnly? due, bool completed)
