@@ -36,7 +36,7 @@ public partial class App : Application
         }
 
         // Last-resort safety net: log anything unhandled so a failed start leaves a trace.
-        AppDomain.CurrentDomain.UnhandledException += (_, ex) => Log("AppDomain", ex.ExceptionObject as Exception);
+        AppDomain.CurrentDomain.UnhandledException += (_, args) => Log("AppDomain", args.ExceptionObject as Exception);
 
         try
         {

@@ -70,15 +70,15 @@ public class ApiClient
             // The body is read even on failure, so an error message sent by the server wins. A
             // JSON null body, or a failed status's body that isn't JSON (a proxy's error page),
             // becomes an empty response.
-            AuthResponse? body2 = null;
-            try { body2 = await resp.Content.ReadFromJsonAsync<AuthResponse>(Json); }
+            AuthResponse? auth = null;
+            try { auth = await resp.Content.ReadFromJsonAsync<AuthResponse>(Json); }
             catch (JsonException) when (!resp.IsSuccessStatusCode) { }
-            body2 ??= new AuthResponse();
+            auth ??= new AuthResponse();
             // Fills Error only when the server gave none, so a failed status never comes back with
             // Error unset.
-            if (!resp.IsSuccessStatusCode && string.IsNullOrEmpty(body2.Error))
-                body2.Error = $"Sign-in failed ({(int)resp.StatusCode}).";
-            return body2;
+            if (!resp.IsSuccessStatusCode && string.IsNullOrEmpty(auth.Error))
+                auth.Error = $"Sign-in failed ({(int)resp.StatusCode}).";
+            return auth;
         }
         catch (Exception ex) when (IsNetwork(ex)) { return new AuthResponse { Error = "Couldn't reach the server. Check the server address and your connection." }; }
     }
@@ -206,8 +206,8 @@ public class ApiClient
     public Task DeleteSignatureAsync(int id) => SendVoidAsync(HttpMethod.Delete, $"api/v1/signatures/{id}");
 
     // ---------- settings (aggressiveness + whitelist/blacklist) ----------
-    public Task SetAggressivenessAsync(int mailboxId, SpamAggressiveness a) =>
-        SendJsonAsync($"api/v1/mailboxes/{mailboxId}/preferences/aggressiveness", new { level = a.ToString() });
+    public Task SetAggressivenessAsync(int mailboxId, SpamAggressiveness level) =>
+        SendJsonAsync($"api/v1/mailboxes/{mailboxId}/preferences/aggressiveness", new { level = level.ToString() });
 
     public Task AddFilterAsync(int mailboxId, string list, EntryType type, string value) =>
         SendJsonAsync($"api/v1/mailboxes/{mailboxId}/preferences/filters", new { list, type = type.ToString(), value });

@@ -69,17 +69,17 @@ public partial class AiCleanViewModel : ObservableObject
         Busy = true; Status = null;
         try
         {
-            var p = await _api.AiCleanPreviewAsync(SelectedMailbox.Id, WhatToFind, SelectedAiProvider?.Provider);
-            if (p == null) { Status = "Request failed — try again."; return; }
-            if (!string.IsNullOrEmpty(p.Error)) { Status = p.Error; return; }
+            var preview = await _api.AiCleanPreviewAsync(SelectedMailbox.Id, WhatToFind, SelectedAiProvider?.Provider);
+            if (preview == null) { Status = "Request failed — try again."; return; }
+            if (!string.IsNullOrEmpty(preview.Error)) { Status = preview.Error; return; }
             // The filters are only overwritten on a preview without an error. A failed Find leaves
             // the previous set for Confirm.
-            _subjectContains = p.SubjectContains; _fromContains = p.FromContains; _bodyContains = p.BodyContains;
-            _dateFromUtc = p.DateFromUtc; _dateToUtc = p.DateToUtc;
-            MatchCount = p.Count;
-            Explanation = p.Explanation;
+            _subjectContains = preview.SubjectContains; _fromContains = preview.FromContains; _bodyContains = preview.BodyContains;
+            _dateFromUtc = preview.DateFromUtc; _dateToUtc = preview.DateToUtc;
+            MatchCount = preview.Count;
+            Explanation = preview.Explanation;
             Samples.Clear();
-            foreach (var s in p.Samples) Samples.Add(s);
+            foreach (var s in preview.Samples) Samples.Add(s);
             ShowingPreview = true;
         }
         catch (ApiException ex) when (ex.IsAuthError) { App.Current.SignOutToLogin(); }

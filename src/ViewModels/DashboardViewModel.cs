@@ -39,9 +39,9 @@ public partial class DashboardViewModel : ObservableObject
 
             // ShowingDone picks completed or open follow-ups, so ToggleDone flips it before
             // reloading.
-            var fus = await _api.GetFollowUpsAsync(ShowingDone) ?? new();
+            var followUps = await _api.GetFollowUpsAsync(ShowingDone) ?? new();
             FollowUps.Clear();
-            foreach (var f in fus) FollowUps.Add(f);
+            foreach (var f in followUps) FollowUps.Add(f);
 
             OnPropertyChanged(nameof(TotalUnread));
             OnPropertyChanged(nameof(TotalOpen));

@@ -137,7 +137,7 @@ public partial class MainViewModel : ObservableObject
     private void OnSyncCompleted(SyncResult result)
     {
         // Invoke runs the update on the UI thread and blocks the caller until it finishes.
-        Dispatcher(() =>
+        RunOnUiThread(() =>
         {
             // Don't clobber a post-sync status (e.g. "Sent ✓") the user should see.
             if (!_statusHoldUntil.HasValue || DateTime.UtcNow > _statusHoldUntil.Value)
@@ -216,7 +216,7 @@ public partial class MainViewModel : ObservableObject
         if (DetailAttachments.Count == 0) return;
         var dlg = new Microsoft.Win32.OpenFolderDialog { Title = "Save all attachments to…" };
         if (dlg.ShowDialog() != true) return;
-        int ok = 0;
+        int saved = 0;
         // A name already saved in this run takes the attachment id in front, as Open does.
         var used = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
         // The list is copied first, because a change to the collection while a download is awaited
@@ -231,11 +231,11 @@ public partial class MainViewModel : ObservableObject
                 var name = SafeName(a.FileName ?? "");
                 if (!used.Add(name)) name = $"{a.Id}_{name}";
                 await File.WriteAllBytesAsync(Path.Combine(dlg.FolderName, name), data);
-                ok++;
+                saved++;
             }
             catch { }
         }
-        StatusText = $"Saved {ok} attachment(s).";
+        StatusText = $"Saved {saved} attachment(s).";
     }
 
     private static string SafeName(string name)
@@ -362,5 +362,5 @@ public partial class MainViewModel : ObservableObject
         _reselecting = false;
     }
 
-    private static void Dispatcher(Action a) => System.Windows.Application.Current.Dispatcher.Invoke(a);
+    private static void RunOnUiThread(Action a) => System.Windows.Application.Current.Dispatcher.Invoke(a);
 }

@@ -46,7 +46,7 @@ public partial class MainViewModel : ObservableObject
     /// Shows the "messages will be permanently deleted" banner when a cached
     /// message falls before the retention policy's warning cutoff.
     /// </summary>
-    private async Task UpdateRetentionBannerAsync(RetentionPolicyDto? pol)
+    private async Task UpdateRetentionBannerAsync(RetentionPolicyDto? policy)
     {
         try
         {
@@ -54,9 +54,9 @@ public partial class MainViewModel : ObservableObject
             var current = CurrentFolderId == null ? null : all.Find(m => m.FolderId == CurrentFolderId);
             var retDays = (await _settings.GetRetentionAsync()).RetentionDays;
             // A retention setting of zero days always hides the banner.
-            if (current == null || pol == null || retDays == 0) { IsRetentionBannerVisible = false; return; }
+            if (current == null || policy == null || retDays == 0) { IsRetentionBannerVisible = false; return; }
             IsRetentionBannerVisible = all.Any(m =>
-                !m.IsDeleted && !m.IsSpam && m.DownloadedUtc < pol.WarningCutoffUtc);
+                !m.IsDeleted && !m.IsSpam && m.DownloadedUtc < policy.WarningCutoffUtc);
         }
         catch { IsRetentionBannerVisible = false; }
     }

@@ -254,7 +254,7 @@ public partial class MainViewModel : ObservableObject
     public MainViewModel()
     {
         LoadAccounts();
-        _sync.SyncStarted += () => Dispatcher(() => IsSyncing = true);
+        _sync.SyncStarted += () => RunOnUiThread(() => IsSyncing = true);
         _sync.SyncCompleted += OnSyncCompleted;
         InitAsync();
     }

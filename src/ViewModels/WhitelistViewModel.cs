@@ -32,13 +32,13 @@ public partial class WhitelistViewModel : ObservableObject
 
     private async Task LoadAsync()
     {
-        if (_mailboxId is not int box) { Status = "Select a mailbox first."; return; }
+        if (_mailboxId is not int mailboxId) { Status = "Select a mailbox first."; return; }
         // Cleared before the fetch, so a failed load leaves an empty list rather than stale
         // entries.
         Entries.Clear();
         try
         {
-            var prefs = await _api.GetPreferencesAsync(box);
+            var prefs = await _api.GetPreferencesAsync(mailboxId);
             // A null response or null whitelist shows as an empty list.
             foreach (var e in prefs?.Whitelist ?? new List<FilterEntryDto>()) Entries.Add(e);
         }
@@ -49,11 +49,11 @@ public partial class WhitelistViewModel : ObservableObject
     [RelayCommand]
     private async Task Add()
     {
-        if (_mailboxId is not int box || string.IsNullOrWhiteSpace(NewValue)) return;
+        if (_mailboxId is not int mailboxId || string.IsNullOrWhiteSpace(NewValue)) return;
         Busy = true;
         try
         {
-            await _api.AddFilterAsync(box, "whitelist", NewIsDomain ? EntryType.Domain : EntryType.Email, NewValue.Trim());
+            await _api.AddFilterAsync(mailboxId, "whitelist", NewIsDomain ? EntryType.Domain : EntryType.Email, NewValue.Trim());
             // The inputs reset only after the server accepts the entry, so a rejected value stays
             // for editing.
             NewValue = "";
@@ -73,10 +73,10 @@ public partial class WhitelistViewModel : ObservableObject
     [RelayCommand]
     private async Task ToggleStar(FilterEntryDto? entry)
     {
-        if (_mailboxId is not int box || entry is null) return;
+        if (_mailboxId is not int mailboxId || entry is null) return;
         try
         {
-            await _api.ToggleWhitelistStarAsync(box, entry.Id);
+            await _api.ToggleWhitelistStarAsync(mailboxId, entry.Id);
         }
         catch (ApiException ex) when (ex.IsAuthError) { App.Current.SignOutToLogin(); return; }
         catch (ApiException ex) { Status = ex.Message; return; }
@@ -87,10 +87,10 @@ public partial class WhitelistViewModel : ObservableObject
     [RelayCommand]
     private async Task Remove(FilterEntryDto? entry)
     {
-        if (_mailboxId is not int box || entry is null) return;
+        if (_mailboxId is not int mailboxId || entry is null) return;
         try
         {
-            await _api.RemoveFilterAsync(box, "whitelist", entry.Id);
+            await _api.RemoveFilterAsync(mailboxId, "whitelist", entry.Id);
         }
         catch (ApiException ex) when (ex.IsAuthError) { App.Current.SignOutToLogin(); return; }
         catch (ApiException ex) { Status = ex.Message; return; }

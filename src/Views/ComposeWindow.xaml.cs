@@ -23,7 +23,7 @@ public partial class ComposeWindow : Window
     private bool _sent;
     private bool _draftSavedOnClose;
     private CancellationTokenSource _undoCts;
-    private readonly CacheStore _contacts = App.Services.GetRequiredService<CacheStore>();
+    private readonly CacheStore _cache = App.Services.GetRequiredService<CacheStore>();
     private readonly ApiClient _api = App.Services.GetRequiredService<ApiClient>();
 
     public ComposeWindow(ComposeViewModel vm)
@@ -198,7 +198,7 @@ public partial class ComposeWindow : Window
         }
 
         // Cached contacts first, then live server results not already listed.
-        var matches = await _contacts.GetContactsAsync(token, 8);
+        var matches = await _cache.GetContactsAsync(token, 8);
         // Failures of the server search are ignored, so the cached matches are still offered.
         try
         {
@@ -287,13 +287,13 @@ public partial class ComposeWindow : Window
         var text = _activeBox.Text;
         var caret = _activeBox.CaretIndex;
         var tokenStart = LastSeparator(text, caret) + 1;
-        var replaced = text[..tokenStart].TrimEnd();
-        var glued = string.IsNullOrEmpty(replaced) ? "" : replaced + " ";
+        var before = text[..tokenStart].TrimEnd();
+        var prefix = string.IsNullOrEmpty(before) ? "" : before + " ";
         var after = text[caret..].TrimStart();
-        _activeBox.Text = $"{glued}{contact.Address}; {after}";
+        _activeBox.Text = $"{prefix}{contact.Address}; {after}";
         // The caret goes just after the inserted "; ", ready for the next address. Any text that
         // followed the caret stays after it.
-        _activeBox.CaretIndex = (glued + contact.Address + "; ").Length;
+        _activeBox.CaretIndex = (prefix + contact.Address + "; ").Length;
         SuggestPopup.IsOpen = false;
         _activeBox.Focus();
     }
