@@ -173,11 +173,11 @@ internal sealed class Store
     private int _nextId = 1000; // seed ids stay below 1000
 
     /// <summary>A fresh copy of the embedded seed, so every server instance has its own state.</summary>
-    public static Store FromSeed(JsonSerializerOptions json)
+    public static Store FromSeed(JsonSerializerOptions options)
     {
         using var stream = typeof(Store).Assembly.GetManifestResourceStream("SelreLorServer.seed.json")
             ?? throw new InvalidOperationException("seed.json is not embedded.");
-        var store = JsonSerializer.Deserialize<Store>(stream, json)!;
+        var store = JsonSerializer.Deserialize<Store>(stream, options)!;
         foreach (var m in store.Messages)
         {
             m.Headers = new(m.Headers, StringComparer.OrdinalIgnoreCase);
