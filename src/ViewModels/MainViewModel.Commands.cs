@@ -49,7 +49,6 @@ public partial class MainViewModel : ObservableObject
         ReplaceRows(rows);
     }
 
-    // ---- Commands ----
     [RelayCommand]
     private async Task ClearSearch() { SearchText = ""; await ReloadCurrentAsync(); }
 

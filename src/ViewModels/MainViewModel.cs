@@ -275,7 +275,7 @@ public partial class MainViewModel : ObservableObject
         await ShowDashboardOnStartIfPreferredAsync();
     }
 
-    // The DASHBOARD only when that preference is on.
+    // The dashboard only when that preference is on.
     private async Task ShowDashboardOnStartIfPreferredAsync()
     {
         bool wanted;
